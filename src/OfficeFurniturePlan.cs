@@ -183,6 +183,10 @@ internal sealed class OfficeFurniturePlan {
     }
 
     /// <summary>
+    /// True when the factor is one that UnitsPerMeter gives for a drawing unit, within 1e-8.
+    /// </summary>
+    internal static bool ValidUnits(double units) => new[]{UnitsValue.Meters,UnitsValue.Millimeters,UnitsValue.Centimeters,UnitsValue.Inches,UnitsValue.Feet}.Any(u=>Math.Abs(UnitsPerMeter(u,0)-units)<=1e-8);
+    /// <summary>
     /// Returns drawing units per metre. Undefined units take the caller's fallback. Any unit not
     /// listed throws.
     /// </summary>
@@ -282,7 +286,7 @@ internal sealed class OfficeFurniturePlan {
             double a=i*2*Math.PI/13,cos=Math.Cos(a),sin=Math.Sin(a);
             // Each of the 13 petals is a closed four-point shape. It runs from near the centre,
             // out to one side, to the tip at radius r, and back along the other side.
-            var otherEdge=new Point2d(x+r*.13*cos,y+r*.13*sin),otherBulge=new Point2d(x+r*(.58*cos+.16*sin),y+r*(.58*sin-.16*cos)),gap=new Point2d(x+r*(.58*cos-.16*sin),y+r*(.58*sin+.16*cos)),bulge=new Point2d(x+r*cos,y+r*sin);
+            Point2d otherEdge=new Point2d(x+r*.13*cos,y+r*.13*sin),otherBulge=new Point2d(x+r*(.58*cos+.16*sin),y+r*(.58*sin-.16*cos)),gap=new Point2d(x+r*(.58*cos-.16*sin),y+r*(.58*sin+.16*cos)),bulge=new Point2d(x+r*cos,y+r*sin);
             Path(true,true,otherEdge,otherBulge,bulge,gap);
         }
         ColorFrom(start,3);

@@ -84,7 +84,7 @@ namespace Valbeno.OfficeTools {
 				// The picked entity is passed only when settings were recovered, so the editor
 				// replaces that section rather than inserting a new one.
 				Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModalWindow(new OfficeSectionView(doc, request.Units, options, recovered ? entity : ObjectId.Null));
-			} catch (Exception ex) { OfficeProjectLogo.Warn("تعذّر قراءة العنصر", ex.Message); }
+			} catch (System.Exception ex) { OfficeProjectLogo.Warn("تعذّر قراءة العنصر", ex.Message); }
 		}
 		/// <summary>
 		/// Maps a library item to default section options: lighting by keyword or catalog glyph,
@@ -185,7 +185,7 @@ namespace Valbeno.OfficeTools {
 				Draw(doc.Database, request.Drawing, point, factor, request.Editing);
 				doc.Editor.Regen();
 				doc.Editor.WriteMessage("\nتم إدراج " + request.Drawing.Title + " على " + DetailLayer + ".");
-			} catch (Exception ex) { OfficeProjectLogo.Warn("تعذّر إدراج القطاع", ex.Message); }
+			} catch (System.Exception ex) { OfficeProjectLogo.Warn("تعذّر إدراج القطاع", ex.Message); }
 		}
 		static DataContractSerializer Serializer() { return new DataContractSerializer(typeof(SectionOptions)); }
 		/// <summary>

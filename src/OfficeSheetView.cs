@@ -75,4 +75,15 @@ internal sealed partial class OfficeSheetView:System.Windows.Controls.UserContro
  // context. The trailing space in the command string submits it like Enter, and Completed writes
  // the command's result back into this panel's status text.
  OfficeSheetCommands.Pending=new OfficeSheetRequest{Document=doc,Layer=layer,Kinds=kinds,Options=options,ReviewPresentation=presentation,ManagePresentation=managePresentation,Completed=text=>status.Text=text};doc.SendStringToExecute("MOTOFFICESHEET ",true,false,false);}
+ /// <summary>
+ /// Shows the layer rows of one existing viewport sheet for editing; on apply it queues a layer
+ /// request (LayerSheet and LayerChoices) the same way Queue does. Closing the window sends nothing.
+ /// </summary>
+ void EditLayers(){AcademyAccess.Require();var doc=Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;if(doc==null||doc!=bound)throw new ArgumentException("افتح قسم اللوحات من الرسم الحالي.");var sheets=OfficeSheetCad.ExistingViewportSheets(doc.Database);if(sheets.Count==0)throw new ArgumentException("أنشئ لوحة فنية أولًا.");
+ var sheet=new System.Windows.Controls.ComboBox();foreach(var kind in sheets)sheet.Items.Add(OfficeSheetCad.Name(kind));var grid=new System.Windows.Controls.DataGrid{AutoGenerateColumns=false,CanUserAddRows=false,Height=360};
+ grid.Columns.Add(new System.Windows.Controls.DataGridTextColumn{Header="اللاير",Binding=new System.Windows.Data.Binding("Name"),IsReadOnly=true});grid.Columns.Add(new System.Windows.Controls.DataGridTextColumn{Header="الافتراضي",Binding=new System.Windows.Data.Binding("DefaultState"),IsReadOnly=true});grid.Columns.Add(new System.Windows.Controls.DataGridTextColumn{Header="في الرسم",Binding=new System.Windows.Data.Binding("DrawingState"),IsReadOnly=true});grid.Columns.Add(new System.Windows.Controls.DataGridComboBoxColumn{Header="في اللوحة",ItemsSource=OfficeSheetLayer.Options,SelectedItemBinding=new System.Windows.Data.Binding("DisplayChoice")});
+ sheet.SelectionChanged+=(_,_)=>grid.ItemsSource=OfficeSheetCad.ReadLayerChoices(doc.Database,sheets[sheet.SelectedIndex]);sheet.SelectedIndex=0;
+ var p=new System.Windows.Controls.StackPanel{Margin=new System.Windows.Thickness(8)};var window=new System.Windows.Window{Title="إظهار أو إخفاء اللايرات في لوحة",Content=p,Width=560,SizeToContent=System.Windows.SizeToContent.Height,FlowDirection=System.Windows.FlowDirection.RightToLeft,WindowStartupLocation=System.Windows.WindowStartupLocation.CenterOwner};
+ ToolControls.Field(p,"اللوحة",sheet);p.Children.Add(grid);ToolControls.Button(p,"تطبيق على اللوحة",()=>window.DialogResult=true);if(Autodesk.AutoCAD.ApplicationServices.Core.Application.ShowModalWindow(window)!=true)return;
+ AcademyAccess.Require();OfficeSheetCommands.Pending=new OfficeSheetRequest{Document=doc,LayerSheet=sheets[sheet.SelectedIndex],LayerChoices=(System.Collections.Generic.List<OfficeSheetLayer>)grid.ItemsSource,Completed=text=>status.Text=text};doc.SendStringToExecute("MOTOFFICESHEET ",true,false,false);}
 }

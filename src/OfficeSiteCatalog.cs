@@ -197,7 +197,7 @@ static class OfficeSiteCatalog
         // Material photos exist only for Hardscape. For every other category the preview panel is
         // never created and the selection handler skips the photo lookup.
         OfficePlantPhotos photos = category == "Hardscape"
-            ? new OfficePlantPhotos(forHardscape: true) : null;
+            ? new OfficePlantPhotos(materials: true) : null;
         var materialPreview = new Image { Height = 174 };
         var materialCredit = new TextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap };
         if (photos != null)
@@ -408,7 +408,7 @@ static class OfficeSiteCatalog
     {
         // Runs before the drawing is read, so nothing is loaded or changed when the check throws.
         AcademyAccess.Require();
-        var existing = OfficeCad.Load(db, includeHidden: true);
+        var existing = OfficeCad.Load(db, includeExcluded: true);
         // Holds the normalised codes of every existing item, hidden ones included, compared
         // case-insensitively. New codes are added to it as they are assigned, so two entries in
         // one call cannot receive the same code.

@@ -365,8 +365,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string SubLocation { get; set; } = "";
     }
 
-    /// <summary>Infinite in one direction; the stand-in keeps its base point and direction only.</summary>
-    public sealed class Ray : Curve
+    /// <summary>An unbounded line (Ray or Xline); the stand-in keeps its base point and direction only, and it has no extents.</summary>
+    public abstract class UnboundedLine : Curve
     {
         public Point3d BasePoint { get; set; }
         public Vector3d UnitDir { get; set; } = Vector3d.XAxis;
@@ -378,18 +378,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override void TransformBy(Matrix3d m) { BasePoint = m.Apply(BasePoint); UnitDir = UnitDir.TransformBy(m).GetNormal(); }
     }
 
-    /// <summary>Infinite in both directions; the stand-in keeps its base point and direction only.</summary>
-    public sealed class Xline : Curve
-    {
-        public Point3d BasePoint { get; set; }
-        public Vector3d UnitDir { get; set; } = Vector3d.XAxis;
-        public override Point3d StartPoint { get => BasePoint; set => BasePoint = value; }
-        public override Point3d EndPoint { get => BasePoint; set { } }
-        public override Point3d GetPointAtParameter(double value) => BasePoint + UnitDir * value;
-        public override double GetDistanceAtParameter(double value) => value;
-        internal override IEnumerable<Point3d> Outline() => throw new AcException(ErrorStatus.InvalidExtents, "eInvalidExtents");
-        public override void TransformBy(Matrix3d m) { BasePoint = m.Apply(BasePoint); UnitDir = UnitDir.TransformBy(m).GetNormal(); }
-    }
+    /// <summary>Infinite in one direction.</summary>
+    public sealed class Ray : UnboundedLine { }
+
+    /// <summary>Infinite in both directions.</summary>
+    public sealed class Xline : UnboundedLine { }
 
     public sealed class Ellipse : Curve
     {
@@ -414,8 +407,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override void TransformBy(Matrix3d m) { Center = m.Apply(Center); MajorAxis = MajorAxis.TransformBy(m); }
     }
 
-    /// <summary>Old-style 2D polyline; its vertices are separate objects that the stand-in never creates.</summary>
-    public sealed class Polyline2d : Curve, IEnumerable<ObjectId>
+    /// <summary>Old-style polyline; its vertices are separate objects that the stand-in never creates.</summary>
+    public abstract class VertexPolyline : Curve, IEnumerable<ObjectId>
     {
         public override Point3d StartPoint { get; set; }
         public override Point3d EndPoint { get; set; }
@@ -427,18 +420,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    /// <summary>Old-style 3D polyline; its vertices are separate objects that the stand-in never creates.</summary>
-    public sealed class Polyline3d : Curve, IEnumerable<ObjectId>
-    {
-        public override Point3d StartPoint { get; set; }
-        public override Point3d EndPoint { get; set; }
-        public override Point3d GetPointAtParameter(double value) => StartPoint;
-        public override double GetDistanceAtParameter(double value) => 0;
-        internal override IEnumerable<Point3d> Outline() => new[] { StartPoint, EndPoint };
-        public override void TransformBy(Matrix3d m) { }
-        public IEnumerator<ObjectId> GetEnumerator() => Enumerable.Empty<ObjectId>().GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
-    }
+    public sealed class Polyline2d : VertexPolyline { }
+
+    public sealed class Polyline3d : VertexPolyline { }
 
     public sealed class AttributeCollection : IEnumerable<ObjectId>
     {

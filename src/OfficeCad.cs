@@ -85,7 +85,7 @@ internal static class OfficeCad
         return item;
     }
 
-    private static ObjectId ModelId(Database db, Transaction tr) =>
+    internal static ObjectId ModelId(Database db, Transaction tr) =>
         ((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace];
 
     /// <summary>

@@ -89,7 +89,7 @@ static class PlantCadStore
                 var cells = new[] { p.Code, p.Botanical, p.Common, p.Height, p.Spread, p.TrunkOrDensity, p.Quantity.ToString(), p.Note };
                 for (int j = 0; j < 8; j++) table.Cells[i + 1, j].TextString = cells[j] ?? "";
             }
-            var model = (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+            var model = (BlockTableRecord)tr.GetObject(OfficeCad.ModelId(doc.Database, tr), OpenMode.ForWrite);
             model.AppendEntity(table);
             tr.AddNewlyCreatedDBObject(table, true);
             tr.Commit();
@@ -99,7 +99,7 @@ static class PlantCadStore
 
     static int Count(Database db, Transaction tr, string layer)
     {
-        var model = (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForRead);
+        var model = (BlockTableRecord)tr.GetObject(OfficeCad.ModelId(db, tr), OpenMode.ForRead);
         return model.Cast<ObjectId>().Count(id => ((Entity)tr.GetObject(id, OpenMode.ForRead)).Layer == layer);
     }
 }

@@ -691,9 +691,10 @@ internal static class OfficeCad
             // The block must already exist, imported or created earlier; this method never creates
             // it.
             if (!table.Has(item.BlockName)) throw new System.ArgumentException("استورد رمز البند إلى المكتبة أولًا.");
+            var layer = Layer(db, tr, item.Layer, item.Aci);
             var br = new BlockReference(point, table[item.BlockName]) { ScaleFactors = blockScale, Rotation = rotation };
             br.SetDatabaseDefaults(db);
-            br.LayerId = Layer(db, tr, item.Layer, item.Aci);
+            br.LayerId = layer;
             br.Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
             var model = (BlockTableRecord)tr.GetObject(ModelId(db, tr), OpenMode.ForWrite);
             ObjectId id = model.AppendEntity(br);
@@ -791,10 +792,10 @@ internal static class OfficeCad
                 var entity = (Entity)tr.GetObject(id, OpenMode.ForWrite);
                 if (entity is BlockReference br && renameFrom.ContainsKey(br.BlockTableRecord))
                 {
-                    // Imported plant blocks were recentred, so the reference is shifted by the old
-                    // centre mapped through its own transform. This keeps the symbol where it was
-                    // drawn.
-                    var plantOffset = item.IsPlant
+                    // Imported plant and site-catalog blocks were recentred, so the reference is
+                    // shifted by the old centre mapped through its own transform. This keeps the
+                    // symbol where it was drawn.
+                    var plantOffset = item.IsPlant || !string.IsNullOrEmpty(item.SiteCatalogId)
                         ? SymbolCenter(db, br.BlockTableRecord).GetAsVector().TransformBy(br.BlockTransform)
                         : new Vector3d(0, 0, 0);
                     br.BlockTableRecord = blocks[renameFrom[br.BlockTableRecord]];
@@ -843,10 +844,11 @@ internal static class OfficeCad
             IrrigationLayoutGeometry.ValidateExclusion(verticesMm);
             // A catalog-defined hatch is used when OfficeSiteCatalog supplies one; otherwise a
             // plain Hatch gets the item's predefined pattern after it is added.
+            var layer = Layer(db, tr, item.Layer, item.Aci);
             var custom = OfficeSiteCatalog.CreateCustomHatch(db, item, 1);
             var h = custom ?? new Hatch();
             h.SetDatabaseDefaults(db);
-            h.LayerId = Layer(db, tr, item.Layer, item.Aci);
+            h.LayerId = layer;
             h.Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
             h.Normal = Vector3d.ZAxis; h.Elevation = p.Elevation;
             var model = (BlockTableRecord)tr.GetObject(ModelId(db, tr), OpenMode.ForWrite);

@@ -143,8 +143,9 @@ internal sealed class OfficeFurniturePlan {
         foreach(int sx in new[]{-1,1})foreach(int sy in new[]{-1,1})Box(sx*w*.44,sy*h*.44,.19,.19);
     }
     void Lounge(FurnitureOptions o,double w,double h) {
-        // A rectangular sunken seat has its own routine and skips all the sofa logic below.
-        if(o.Template.Key=="sunken"&&o.Style==0){RectangularSunken(o,w,h);return;}
+        // A rectangular sunken seat has its own routine and skips all the sofa logic below. Its
+        // extra chairs stand beside the entry, as the loop below places them on a sunken seat.
+        if(o.Template.Key=="sunken"&&o.Style==0){RectangularSunken(o,w,h);for(int i=0;i<o.ExtraChairs;i++)Chair(((i==0)?-1:1)*(w/2-.67),-(h/2-.58)+.35,.61,.62,0,true);return;}
         if(o.Template.Key=="sunken") {
             // Round and hexagonal sunken seats get an outer ring, an inner edge 0.28 m smaller,
             // and steps that start near the bottom edge.

@@ -21,6 +21,10 @@ public class FurnitureTests
                 Assert.Equal(plan.Strokes.Count, block.Cast<ObjectId>().Count());
                 Assert.NotEmpty(plan.Strokes);
             }
+        var sunken = OfficeFurniturePlan.Templates.Single(t => t.Key == "sunken");
+        OfficeFurniturePlan Sunken(int chairs) => OfficeFurniturePlan.Build(new FurnitureOptions { Template = sunken, Length = sunken.Length, Width = sunken.Width,
+            Steps = 3, Sides = new[] { true, true, false, true }, ExtraChairs = chairs });
+        Assert.Equal(Sunken(0).Strokes.Count + 10, Sunken(2).Strokes.Count);
         var chair = OfficeFurniturePlan.Templates.Single(t => t.Key == "chair");
         var again = OfficeFurniturePlan.Build(new FurnitureOptions { Template = chair, Length = chair.Length, Width = chair.Width });
         Assert.Contains(again.CatalogId, ids);

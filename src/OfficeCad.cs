@@ -522,6 +522,12 @@ internal static class OfficeCad
     }
 
     /// <summary>
+    /// Plants and site-catalog items are recentred on import, and their linked references are
+    /// shifted to match.
+    /// </summary>
+    private static bool Recentred(OfficeItem item) => item.IsPlant || !string.IsNullOrEmpty(item.SiteCatalogId);
+
+    /// <summary>
     /// Moves every entity in the definition by minus the visual centre, so the symbol's extents
     /// become centred on its base point.
     /// </summary>
@@ -587,7 +593,7 @@ internal static class OfficeCad
                 Normalize(stage, staged);
                 // Plants and site-catalog items are recentred so their base point is the symbol's
                 // visual centre.
-                if (item.IsPlant || !string.IsNullOrEmpty(item.SiteCatalogId)) CenterDefinition(stage, staged);
+                if (Recentred(item)) CenterDefinition(stage, staged);
                 using (var tr = stage.TransactionManager.StartTransaction())
                 {
                     var block = (BlockTableRecord)tr.GetObject(staged, OpenMode.ForWrite);
@@ -795,7 +801,7 @@ internal static class OfficeCad
                     // Imported plant and site-catalog blocks were recentred, so the reference is
                     // shifted by the old centre mapped through its own transform. This keeps the
                     // symbol where it was drawn.
-                    var plantOffset = item.IsPlant || !string.IsNullOrEmpty(item.SiteCatalogId)
+                    var plantOffset = Recentred(item)
                         ? SymbolCenter(db, br.BlockTableRecord).GetAsVector().TransformBy(br.BlockTransform)
                         : new Vector3d(0, 0, 0);
                     br.BlockTableRecord = blocks[renameFrom[br.BlockTableRecord]];

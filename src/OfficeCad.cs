@@ -978,17 +978,16 @@ internal static class OfficeCad
     /// heading per category with its items sorted by code, and a footer. All rows must share one
     /// unit, and two items with the same symbol throw.
     /// </summary>
-    private static void FillTable(Database db, Transaction tr, Table table, System.Collections.Generic.List<OfficeQuantity> rows, double height)
+    private static void FillTable(Database db, Transaction tr, Table table, System.Collections.Generic.List<OfficeQuantity> rows, double textHeight)
     {
         RequireDistinctSymbols(db, tr, rows);
         // A single category is filled by FillCategoryTable instead, so this layout is only used
         // for mixed lists.
         if (rows.Count > 0 && rows.All(r => r.Item.Category == rows[0].Item.Category))
-        { FillCategoryTable(db, tr, table, rows, height); return; }
-        if (!Finite(height) || height <= 0) throw new System.ArgumentException("ارتفاع نص الجدول موجب.");
+        { FillCategoryTable(db, tr, table, rows, textHeight); return; }
+        if (!Finite(textHeight) || textHeight <= 0) throw new System.ArgumentException("ارتفاع نص الجدول موجب.");
         if (rows.Count == 0) throw new System.ArgumentException("لا توجد بنود للجدول.");
         if (rows.Select(r => r.Item.DrawingUnitsPerMeter).Distinct().Count() != 1) throw new System.ArgumentException("بنود الجدول بوحدات مختلفة.");
-        double textHeight = height;
         var groups = rows.GroupBy(r => r.Item.Category)
                          .OrderBy(g => OfficeStandard.CategoryOrder(g.Key)).ToList();
         // Title + header + one row per item + one heading per category + footer. For example, 5
@@ -1008,12 +1007,12 @@ internal static class OfficeCad
         string[] headers = { "الرمز", "الكود", "الاسم العلمي / الوصف", "الشائع / اللون", "الارتفاع / المقاس",
                              "الانتشار", "الجذع", "كثافة الزراعة", "المساحة / الطول", "العدد", "الوحدة", "ملاحظات" };
         for (int j = 0; j < headers.Length; j++) table.Cells[1, j].TextString = headers[j];
-        int r2 = 2;
+        int row = 2;
         var blocks = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
         foreach (var group in groups)
         {
-            table.MergeCells(CellRange.Create(table, r2, 0, r2, 11));
-            table.Cells[r2++, 0].TextString = OfficeDesignView.CategoryLabel(group.Key);
+            table.MergeCells(CellRange.Create(table, row, 0, row, 11));
+            table.Cells[row++, 0].TextString = OfficeDesignView.CategoryLabel(group.Key);
             foreach (var q in group.OrderBy(r => r.Item.Code, System.StringComparer.Ordinal))
             {
                 var item = q.Item;
@@ -1024,8 +1023,8 @@ internal static class OfficeCad
                                    ? blocks[item.BlockName] : ObjectId.Null;
                 if (!symbol.IsNull)
                 {
-                    table.SetBlockTableRecordId(r2, 0, symbol, true);
-                    table.Cells[r2, 0].ContentColor = Color.FromColorIndex(ColorMethod.ByAci, item.Aci);
+                    table.SetBlockTableRecordId(row, 0, symbol, true);
+                    table.Cells[row, 0].ContentColor = Color.FromColorIndex(ColorMethod.ByAci, item.Aci);
                 }
                 // A trailing asterisk marks a row that carries warnings, and the footer then
                 // explains it.
@@ -1041,12 +1040,12 @@ internal static class OfficeCad
                     item.IsMeasured ? q.MeasuredText + warn : "", item.IsMeasured
                         ? (item.IsPlant && item.Density > 0 ? F(q.PlantCount) + " تقديري" + warn : "") : F(q.Count) + warn,
                     q.Unit, string.Join(" | ", new[] { item.Remarks, item.Blooms, item.Water }.Where(s => !string.IsNullOrWhiteSpace(s))) };
-                for (int j = 1; j < headers.Length; j++) table.Cells[r2, j].TextString = data[j];
-                r2++;
+                for (int j = 1; j < headers.Length; j++) table.Cells[row, j].TextString = data[j];
+                row++;
             }
         }
-        table.MergeCells(CellRange.Create(table, r2, 0, r2, 11));
-        table.Cells[r2, 0].TextString = rows.Any(r => r.Warnings.Count > 0) ? "* نتيجة جزئية/تحذير: راجع تقرير الحصر قبل الاعتماد." : "الحصر من عناصر Model الحالية؛ عدد الزراعة التقديري = الكمية × كثافة الزراعة.";
+        table.MergeCells(CellRange.Create(table, row, 0, row, 11));
+        table.Cells[row, 0].TextString = rows.Any(r => r.Warnings.Count > 0) ? "* نتيجة جزئية/تحذير: راجع تقرير الحصر قبل الاعتماد." : "الحصر من عناصر Model الحالية؛ عدد الزراعة التقديري = الكمية × كثافة الزراعة.";
         FinishTable(table, textHeight);
     }
 
@@ -1056,12 +1055,11 @@ internal static class OfficeCad
     /// because the layout is chosen from its first item.
     /// </summary>
     private static void FillCategoryTable(Database db, Transaction tr, Table table,
-        System.Collections.Generic.List<OfficeQuantity> rows, double height, bool forSheet = false)
+        System.Collections.Generic.List<OfficeQuantity> rows, double textHeight, bool forSheet = false)
     {
-        if (!Finite(height) || height <= 0) throw new System.ArgumentException("ارتفاع نص الجدول موجب.");
+        if (!Finite(textHeight) || textHeight <= 0) throw new System.ArgumentException("ارتفاع نص الجدول موجب.");
         if (rows.Select(r => r.Item.DrawingUnitsPerMeter).Distinct().Count() != 1)
             throw new System.ArgumentException("بنود الجدول بوحدات مختلفة.");
-        double textHeight = height;
         bool landscape = rows[0].Item.IsPlant;
         // Row count is items + 3 for title, header and footer.
         int columns = landscape ? 12 : 8, bodyRows = rows.Count + 3;

@@ -97,9 +97,9 @@ internal sealed class OfficePlantPhotos
         if (!ValidId(id)) return null;
         var folder = Path.Combine(UserFolder, id!);
         var keyFile = Path.Combine(folder, "choice.txt");
-        var fileFile = Path.Combine(folder, "current.txt");
+        var currentFile = Path.Combine(folder, "current.txt");
         if (File.Exists(keyFile)) return File.ReadAllText(keyFile).Trim();
-        return File.Exists(fileFile) ? "user:" + File.ReadAllText(fileFile).Trim() : null;
+        return File.Exists(currentFile) ? "user:" + File.ReadAllText(currentFile).Trim() : null;
     }
     internal OfficePlantPhoto? Find(string id, string? catalogId = null)
     {

@@ -1149,9 +1149,9 @@ internal static class OfficeSheetCad
                     if (tables.TryGetValue(kind, out var rows) && rows.Count > 0) OfficeCad.AddSheetLegend(db, tr, paper, paperLayer, rows, frame.Area(361, 91, 407, 183), kind, PartMarker, opt.LegendTextHeight, opt.IncludeLegendQr ? links : null);
                     if (kind == OfficeSheetKind.Scheduling) OfficeCad.AddSheetSchedules(db, tr, paper, paperLayer, quantities, frame.Area(8, 10, 352, 253), PartMarker);
                 }
-                DBDictionary layouts2 = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
+                DBDictionary layouts = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
                 var all = new List<Layout>();
-                foreach (DBDictionaryEntry entry in layouts2)
+                foreach (DBDictionaryEntry entry in layouts)
                     if (!string.Equals(entry.Key, "Model", StringComparison.OrdinalIgnoreCase)) all.Add((Layout)tr.GetObject(entry.Value, OpenMode.ForRead));
                 all.Sort((a, b) => a.TabOrder.CompareTo(b.TabOrder));
                 int order = 1;

@@ -229,7 +229,7 @@ namespace Valbeno.OfficeTools
             var batch = new SurveyBatch { BatchId = Guid.NewGuid().ToString("D"), Options = options.Copy() };
             using var tr = db.TransactionManager.StartTransaction();
             CheckLayers(db, tr); var model = Model(db, tr);
-            var pointLayer = Layer(db, tr, "V-TOPO-SPOT"); var textLayer = Layer(db, tr, "V-ANNO-TEXT"); var tableLayer = textLayer;
+            var pointLayer = Layer(db, tr, "V-TOPO-SPOT"); var textLayer = Layer(db, tr, "V-ANNO-TEXT");
             // Row numbers run StartNumber, StartNumber+1 and so on, in the order of wcsPoints.
             for (int i = 0; i < wcsPoints.Count; i++)
             {
@@ -254,7 +254,7 @@ namespace Valbeno.OfficeTools
             }
             // Layout is a title row, a header row, then one row per point, which is why the table
             // has Rows.Count + 2 rows. It uses the drawing's current table style.
-            var table = new Table(); table.SetDatabaseDefaults(db); table.LayerId = tableLayer; table.TableStyle = db.Tablestyle; table.Position = tablePosition;
+            var table = new Table(); table.SetDatabaseDefaults(db); table.LayerId = textLayer; table.TableStyle = db.Tablestyle; table.Position = tablePosition;
             // Row height is 2.4 times the text height, so 6 for a height of 2.5. The uniform
             // column width set here is replaced by the loop below.
             table.SetSize(batch.Rows.Count + 2, 4); table.SetRowHeight(options.TextHeight * 2.4); table.SetColumnWidth(options.TextHeight * 20);

@@ -742,7 +742,7 @@ internal static class OfficeSheetCad
         using Transaction tr = db.TransactionManager.StartTransaction();
         ObjectId model = SymbolUtilityServices.GetBlockModelSpaceId(db);
         var entities = selected.Distinct().Select(id => tr.GetObject(id, OpenMode.ForRead) as Entity).ToList();
-        if (entities.Count == 0 || entities.Any(e => e == null || e.OwnerId != model || e is Table || e is Viewport || Tagged(e, tr, "MOT_OFFICE_ITEM_V1") || (target == BaseLayer && e is not Curve and not BlockReference))) throw new ArgumentException("اختر عناصر Model المناسبة وغير المرتبطة ببند حصر. للأساس اختر خطوطًا أو حدودًا أو بلوكات الأساس.");
+        if (entities.Count == 0 || entities.Any(e => e == null || e.OwnerId != model || e is Table || e is Viewport || Tagged(e, tr, OfficeCad.EntityKey) || (target == BaseLayer && e is not Curve and not BlockReference))) throw new ArgumentException("اختر عناصر Model المناسبة وغير المرتبطة ببند حصر. للأساس اختر خطوطًا أو حدودًا أو بلوكات الأساس.");
         HashSet<string> registered = new(OfficeCad.Load(db, true).Select(OfficeStandard.LayerFor), StringComparer.OrdinalIgnoreCase);
         if (entities.Any(e => registered.Contains(e.Layer))) throw new ArgumentException("الاختيار يحتوي عناصر من لاير بند حصر.");
         ObjectId targetLayer = Layer(db, tr, target);

@@ -85,7 +85,7 @@ public sealed class PluginEntry : IExtensionApplication
     /// </summary>
     private static RibbonButton Ribbon(string text, string command)
     {
-        var button = new RibbonButton
+        return new RibbonButton
         {
             Text = text,
             ShowText = true,
@@ -96,7 +96,6 @@ public sealed class PluginEntry : IExtensionApplication
             Orientation = System.Windows.Controls.Orientation.Vertical,
             CommandHandler = new RibbonCommandHandler(command)
         };
-        return button;
     }
 
     private sealed class RibbonCommandHandler : System.Windows.Input.ICommand

@@ -48,8 +48,8 @@ using Autodesk.AutoCAD.ApplicationServices; using Autodesk.AutoCAD.Runtime; usin
                 Point3d tableWcs;
                 using (var tr = doc.Database.TransactionManager.StartTransaction()) {
                 if (request.SelectExisting) { for (int i = 0; i < points.Count; i++) SurveyCad.PreviewPoint(doc.Database, tr, points[i], request.Options, i); doc.TransactionManager.QueueForGraphicsFlush(); doc.Editor.Regen(); }
-                // Click mode stops at 5000 points; in selection mode the loop never runs.
-                while (!request.SelectExisting && points.Count < 5000) {
+                // Click mode stops at MaximumPoints; in selection mode the loop never runs.
+                while (!request.SelectExisting && points.Count < SurveyCad.MaximumPoints) {
                     // checked makes an overflow past int.MaxValue throw into the outer catch; with
                     // StartNumber 1 and three points taken, the prompt asks for point 4.
                     int nextSerial = checked(request.Options.StartNumber + points.Count);

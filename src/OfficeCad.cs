@@ -801,11 +801,11 @@ internal static class OfficeCad
                     // Imported plant and site-catalog blocks were recentred, so the reference is
                     // shifted by the old centre mapped through its own transform. This keeps the
                     // symbol where it was drawn.
-                    var plantOffset = Recentred(item)
+                    var offset = Recentred(item)
                         ? SymbolCenter(db, br.BlockTableRecord).GetAsVector().TransformBy(br.BlockTransform)
                         : new Vector3d(0, 0, 0);
                     br.BlockTableRecord = blocks[renameFrom[br.BlockTableRecord]];
-                    br.Position += plantOffset;
+                    br.Position += offset;
                 }
                 entity.LayerId = layer;
                 entity.Color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
@@ -836,18 +836,18 @@ internal static class OfficeCad
             if (!(tr.GetObject(boundary, OpenMode.ForRead) is Polyline p) || !p.Closed || p.NumberOfVertices < 3 ||
                 p.OwnerId != ModelId(db, tr) || !p.Normal.IsEqualTo(Vector3d.ZAxis))
                 throw new System.ArgumentException("اختر Polyline مغلقًا أفقيًا مباشرًا في Model.");
-            var verticesMm = new System.Collections.Generic.List<LayoutPoint>();
+            var vertices = new System.Collections.Generic.List<LayoutPoint>();
             for (int i = 0; i < p.NumberOfVertices; i++)
             {
                 // Any bulge above 1e-10 means an arc segment, which this path refuses.
                 if (System.Math.Abs(p.GetBulgeAt(i)) > 1e-10)
                     throw new System.ArgumentException("إنشاء Hatch من حدود منحنية غير مدعوم؛ أنشئ Hatch أصليًا ثم اربطه للحفاظ على الأقواس والثقوب.");
                 var v = p.GetPoint2dAt(i);
-                verticesMm.Add(new LayoutPoint(v.X, v.Y));
+                vertices.Add(new LayoutPoint(v.X, v.Y));
             }
             // The vertices go to IrrigationLayoutGeometry.ValidateExclusion before any hatch is
             // created, so a polygon it rejects leaves the drawing unchanged.
-            IrrigationLayoutGeometry.ValidateExclusion(verticesMm);
+            IrrigationLayoutGeometry.ValidateExclusion(vertices);
             // A catalog-defined hatch is used when OfficeSiteCatalog supplies one; otherwise a
             // plain Hatch gets the item's predefined pattern after it is added.
             var layer = Layer(db, tr, item.Layer, item.Aci);
@@ -1327,9 +1327,8 @@ internal static class OfficeCad
     {
         AcademyAccess.Require();
         var lookup = Quantities(db);
-        // Despite the name, this set holds the ids of excluded items; they are subtracted from
-        // each table's list below.
-        var includedIds = new System.Collections.Generic.HashSet<string>(
+        // The ids of excluded items are subtracted from each table's list below.
+        var excludedIds = new System.Collections.Generic.HashSet<string>(
             Load(db, true).Where(i => i.Excluded != 0).Select(i => i.Id));
         using (var tr = db.TransactionManager.StartTransaction())
         {
@@ -1342,7 +1341,7 @@ internal static class OfficeCad
                 var xml = XElement.Parse(ReadText(record));
                 if ((int)xml.Attribute("version") != 1) throw new InvalidDataException("إصدار جدول غير مدعوم.");
                 var ids = new System.Collections.Generic.HashSet<string>(xml.Elements("item").Select(e => (string)e.Attribute("id")));
-                ids.ExceptWith(includedIds);
+                ids.ExceptWith(excludedIds);
                 var rows = lookup.Where(r => ids.Contains(r.Item.Id)).ToList();
                 // Every remaining listed id must have a quantity row, so a table listing an item
                 // deleted from the library throws.

@@ -1435,8 +1435,8 @@ internal static class OfficeCad
     /// </summary>
     private static string SymbolOrigin(Database db, Transaction tr, BlockTableRecord definition)
     {
-        var legacy = Record(definition, tr, SymbolSourceKey);
-        if (legacy != null) return ReadText(legacy);
+        var stored = Record(definition, tr, SymbolSourceKey);
+        if (stored != null) return ReadText(stored);
         return Guid.TryParse(Convert.ToString(db.FingerprintGuid, CultureInfo.InvariantCulture), out Guid guid)
                && guid != Guid.Empty ? guid.ToString("N") + ":" + definition.Handle
                : null;

@@ -244,8 +244,7 @@ public sealed class OfficeDesignCommands
                     OfficeCad.LinkEntities(doc.Database, adopted, new[] { result.ObjectId });
                     // Reloads from the drawing, so the callback gets the saved state rather than
                     // the local copy.
-                    var refreshed = OfficeCad.Load(doc.Database, false).Single(i => i.Id == adopted.Id);
-                    request.Loaded?.Invoke(refreshed);
+                    request.Loaded?.Invoke(OfficeCad.Load(doc.Database, false).Single(i => i.Id == adopted.Id));
                     message = "تم اعتماد نمط الهاتش وربطه مع الاحتفاظ بحدوده وجزره.";
                 }
             }

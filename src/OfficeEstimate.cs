@@ -76,7 +76,7 @@ static class OfficeEstimate
             Add(OfficeDesignView.CategoryLabel(item.Category));
         var text = string.Join(" — ", names);
         if (!text.StartsWith(Supply, StringComparison.Ordinal))
-            text = "توريد وتركيب " + text;
+            text = Supply + " " + text;
         return text;
         string Detail(string label, string value)
         {
@@ -188,7 +188,7 @@ static class OfficeEstimate
                 Text("E", final, 2, "الإجمالي"),
                 // Leave a blank cell instead of 0 until a real unit price is entered.
                 Formula("F", final, 2, quantities.Count == 0
-                    ? "0" : $"IF(COUNT(E{9}:E{final - 1})=0,\"\",SUM(F{9}:F{final - 1}))")));
+                    ? "0" : $"IF(COUNT(E9:E{final - 1})=0,\"\",SUM(F9:F{final - 1}))")));
             sheet.Save(write);
         }
     }

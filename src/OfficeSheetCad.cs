@@ -764,13 +764,13 @@ internal static class OfficeSheetCad
     {
         string s = layer.ToUpperInvariant();
         if (s == BaseLayer) return 1;
-        if (s == "L-ANNO-DETL") return 18;
-        if (s == "L-ANNO-CALL-SOFT") return 14;
-        if (s == "L-ANNO-CALL-HARD") return 15;
-        if (s == "L-ANNO-CALL-FURN") return 16;
-        if (s == "L-ANNO-CALL-LITE") return 17;
-        if (s is "L-ANNO-DIMS" || s.StartsWith("L-ANNO-DIM") || s.StartsWith("A-ANNO-DIM")) return 2;
-        if (s is "V-ANNO-SETO" or "V-TOPO-SPOT" or "V-ANNO-TEXT") return 3;
+        if (s == OfficeSectionCommands.DetailLayer) return 18;
+        if (s == OfficeShopCad.SoftLayer) return 14;
+        if (s == OfficeShopCad.HardLayer) return 15;
+        if (s == OfficeShopCad.FurnitureLayer) return 16;
+        if (s == OfficeShopCad.LightingLayer) return 17;
+        if (s is DimensionLayer || s.StartsWith("L-ANNO-DIM") || s.StartsWith("A-ANNO-DIM")) return 2;
+        if (s is SetOutLayer or "V-TOPO-SPOT" or "V-ANNO-TEXT") return 3;
         if (s.StartsWith("LP-PLNT") || s.StartsWith("L-PLNT")) return 4;
         if (s.StartsWith("LS-PVMT") || s.StartsWith("L-PVMT")) return 5;
         if (s.StartsWith("LS-SITE-FURN") || s.StartsWith("L-SITE-FURN")) return 6;

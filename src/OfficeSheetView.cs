@@ -38,7 +38,7 @@ internal sealed partial class OfficeSheetView:System.Windows.Controls.UserContro
  internal OfficeSheetView(Autodesk.AutoCAD.ApplicationServices.Document document,bool presentation=false){bound=document;this.presentation=presentation;var p=new System.Windows.Controls.StackPanel{Margin=new System.Windows.Thickness(8)};Content=p;p.Children.Add(new System.Windows.Controls.TextBlock{Text=presentation?"إظهار اللوحات":"اللوحات وTitle Block",FontSize=19,FontWeight=System.Windows.FontWeights.Bold});
  // Each button tags a selection with a fixed layer name. Queue(layer) then skips the sheet-kind
  // check and zeroes scale, legend and north.
- if(!presentation){ToolControls.Button(p,"تحديد خطوط المشروع الأساسية",()=>Queue("L-SITE-BASE"));ToolControls.Button(p,"تحديد عناصر لوحة الأبعاد",()=>Queue("L-ANNO-DIMS"));ToolControls.Button(p,"تحديد عناصر التوقيع المساحي",()=>Queue("V-ANNO-SETO"));}
+ if(!presentation){ToolControls.Button(p,"تحديد خطوط المشروع الأساسية",()=>Queue(OfficeSheetCad.BaseLayer));ToolControls.Button(p,"تحديد عناصر لوحة الأبعاد",()=>Queue(OfficeSheetCad.DimensionLayer));ToolControls.Button(p,"تحديد عناصر التوقيع المساحي",()=>Queue(OfficeSheetCad.SetOutLayer));}
  // Index 3 makes A3 the default paper.
  foreach(string item in new[]{"A0","A1","A2","A3","A4"})size.Items.Add(item);size.SelectedIndex=3;ToolControls.Field(p,"مقاس الورق ISO أفقي",size);
  // Defaults to millimetres only when the drawing's INSUNITS is Millimeters. A null document

@@ -235,8 +235,7 @@ internal static class OfficeSheetCad
             card.Photo = photoChoices.Find(card.Item);
             // The anchor is always a real location. For locations (0,0), (10,0) and (11,0) the
             // mean is (7,0), so the anchor is (10,0).
-            double cx = card.Locations.Average(p => p.X), cy = card.Locations.Average(p => p.Y);
-            Point2d center = new(cx, cy);
+            Point2d center = new(card.Locations.Average(p => p.X), card.Locations.Average(p => p.Y));
             card.Anchor = card.Locations.OrderBy(p => p.GetDistanceTo(center)).First();
         }
         // WritePresentationCards splits rails from this order, taking the leftmost cards for the
@@ -317,12 +316,12 @@ internal static class OfficeSheetCad
         // Numbered mode. In Automatic mode they are used with 10 or more cards, when any
         // horizontal leader would pass another site, or when 12 or more sites crowd into 3 or more
         // bands on either axis.
-        bool HasUsefulNet()
+        bool NumberedMarkers()
         {
             // True when some site lies within 2.7 units vertically of the representative and more
             // than 2.5 units beyond it toward the card's rail. A straight leader would cross it.
             // The card's own other sites count too.
-            bool RailHair(PresentationCard card)
+            bool LeaderCrossesSite(PresentationCard card)
             {
                 Point2d point = representatives[card];
                 bool onLeft = left.Contains(card);
@@ -346,9 +345,9 @@ internal static class OfficeSheetCad
                 }
                 return bands + (points >= 3 ? 1 : 0);
             }
-            return bottom || mode == PlantPresentationMode.Numbered || (mode == PlantPresentationMode.Automatic && (cards.Count >= 10 || cards.Any(RailHair) || (allSites.Length >= 12 && (OccupiedBands(allSites.Select(p => p.Y)) >= 3 || OccupiedBands(allSites.Select(p => p.X)) >= 3))));
+            return bottom || mode == PlantPresentationMode.Numbered || (mode == PlantPresentationMode.Automatic && (cards.Count >= 10 || cards.Any(LeaderCrossesSite) || (allSites.Length >= 12 && (OccupiedBands(allSites.Select(p => p.Y)) >= 3 || OccupiedBands(allSites.Select(p => p.X)) >= 3))));
         }
-        bool results = HasUsefulNet();
+        bool numbered = NumberedMarkers();
         int slotCount = Math.Max(left.Length, right.Length);
         // pitch shares 226 units among the fuller rail, capped at 40. labelDx is half a card's
         // height: 14, or 20 with QR, in bottom mode, and half of pitch less a 2.5 gap on rails.
@@ -423,8 +422,8 @@ internal static class OfficeSheetCad
         Line(new Point2d(89, 243), new Point2d(271, 243), rule);
         // The instruction line is drawn only with numbered markers, above the bottom rows or at
         // frame y 9.
-        if (results) Label(180, bottom ? qr ? 97 : 79 : 9, "MATCH PLAN NUMBERS TO THE " + (plants ? "PLANT" : photos ? "MATERIAL" : "ITEM") + " CARDS", 1.9, 170, 4, muted);
-        if (results)
+        if (numbered) Label(180, bottom ? qr ? 97 : 79 : 9, "MATCH PLAN NUMBERS TO THE " + (plants ? "PLANT" : photos ? "MATERIAL" : "ITEM") + " CARDS", 1.9, 170, 4, muted);
+        if (numbered)
         {
             var markers = new List<Point2d>();
             // Offsets tried around each site in this order. Required markers also try the doubled
@@ -534,14 +533,14 @@ internal static class OfficeSheetCad
                 Append(paper, tr, qrReference, layer); Tag(qrReference, tr, PartMarker);
             }
             // In numbered mode a filled badge with the card's key sits to the right of the image.
-            if (results) { Rect(x + 27, y + labelDx - 6.5, 7, 4.9, ink); Label(x + 30.5, y + labelDx - 4.05, keys[card], 2, 6.5, 4, white); }
-            Label(x + 40, y + labelDx * (results ? .02 : .49), card.Name, 2.55, 29, labelDx * .68, ink);
+            if (numbered) { Rect(x + 27, y + labelDx - 6.5, 7, 4.9, ink); Label(x + 30.5, y + labelDx - 4.05, keys[card], 2, 6.5, 4, white); }
+            Label(x + 40, y + labelDx * (numbered ? .02 : .49), card.Name, 2.55, 29, labelDx * .68, ink);
             string subtitle = card.Subtitle;
             // The subtitle is skipped when blank or equal to the name ignoring case.
-            if (!string.IsNullOrWhiteSpace(subtitle) && !string.Equals(subtitle, card.Name, StringComparison.OrdinalIgnoreCase)) Label(x + 40, y - labelDx * (results ? .46 : .12), subtitle, 1.95, 29, labelDx * .45, muted);
+            if (!string.IsNullOrWhiteSpace(subtitle) && !string.Equals(subtitle, card.Name, StringComparison.OrdinalIgnoreCase)) Label(x + 40, y - labelDx * (numbered ? .46 : .12), subtitle, 1.95, 29, labelDx * .45, muted);
             // Item codes sorted and joined with " / ". They go beside the badge in numbered mode,
             // otherwise at the foot of the text column.
-            Label(x + (results ? 45 : 40), results ? y + labelDx - 4.05 : y - labelDx * .68, string.Join(" / ", card.Codes.OrderBy(code => code, StringComparer.OrdinalIgnoreCase)), 1.65, results ? 20 : 29, 4, muted);
+            Label(x + (numbered ? 45 : 40), numbered ? y + labelDx - 4.05 : y - labelDx * .68, string.Join(" / ", card.Codes.OrderBy(code => code, StringComparer.OrdinalIgnoreCase)), 1.65, numbered ? 20 : 29, 4, muted);
         }
     }
 

@@ -464,7 +464,7 @@ internal static class OfficeSheetCad
                 // own sites: within 15 units, or under 64 with no other card's site in the
                 // 2.6-wide corridor and no gap over 25 along it. Such a site is then skipped. For
                 // sites at x 0, 10, 20, 30 and 40 on one row, only x 0 gets a marker.
-                bool overlapsAnotherCard(Point2d a, Point2d b)
+                bool JoinedByOwnSites(Point2d a, Point2d b)
                 {
                     Vector2d span = b - a; double length = span.Length;
                     if (length >= 64 || Math.Min(Math.Abs(span.X), Math.Abs(span.Y)) > 2.6) return false;
@@ -484,7 +484,7 @@ internal static class OfficeSheetCad
                     if (alternates.Count >= 5) break; if (markers.Count >= 70) break;
                     // A site needs a marker only when it lies at least 9 units from every marked
                     // site of the card and is not joined to any of them by such a run.
-                    if (!alternates.All(p => p.GetDistanceTo(site) >= 9 && !overlapsAnotherCard(p, site))) continue;
+                    if (!alternates.All(p => p.GetDistanceTo(site) >= 9 && !JoinedByOwnSites(p, site))) continue;
                     if (MarkerAt(site, keys[card], false)) alternates.Add(site);
                 }
             }
@@ -493,8 +493,8 @@ internal static class OfficeSheetCad
         {
             // Leader from the site horizontally to x 69 or 291, just outside the view edges at 74
             // and 286. It then runs to the card edge at 64 or 296 at the slot height.
-            Point2d a = representatives[card], elbow = new(x < 180 ? 69 : 291, a.Y), plant = new(x < 180 ? 64 : 296, y);
-            Line(a, elbow, muted); Line(elbow, plant, muted); Arrow(a, elbow, 1.8);
+            Point2d a = representatives[card], elbow = new(x < 180 ? 69 : 291, a.Y), cardEdge = new(x < 180 ? 64 : 296, y);
+            Line(a, elbow, muted); Line(elbow, cardEdge, muted); Arrow(a, elbow, 1.8);
         }
         foreach ((PresentationCard card, double x, double y) in slots)
         {

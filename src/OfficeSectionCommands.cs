@@ -213,7 +213,7 @@ namespace Valbeno.OfficeTools {
 				Serializer().WriteObject(memory, options); byte[] bytes = memory.ToArray(); var values = new List<TypedValue>();
 				// Binary groups hold at most 127 bytes each, so the data is cut into chunks, e.g.
 				// 300 bytes become 127, 127 and 46.
-				for (int i = 0; i < bytes.Length; i += 127) { var part = new byte[Math.Min(127, bytes.Length - i)]; Array.Copy(bytes, i, part, 0, part.Length); values.Add(new TypedValue(310, part)); }
+				for (int i = 0; i < bytes.Length; i += 127) { var part = new byte[Math.Min(127, bytes.Length - i)]; Array.Copy(bytes, i, part, 0, part.Length); values.Add(new TypedValue((int)DxfCode.BinaryChunk, part)); }
 				using (var data = new ResultBuffer(values.ToArray())) xrecord.Data = data;
 			}
 		}

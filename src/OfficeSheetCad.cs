@@ -706,7 +706,7 @@ internal static class OfficeSheetCad
         DBDictionary d = Extension(obj, tr);
         if (d.Contains(key)) return;
         var x = new Xrecord(); d.SetAt(key, x); tr.AddNewlyCreatedDBObject(x, true);
-        using var values = new ResultBuffer(new TypedValue(1, text)); x.Data = values;
+        using var values = new ResultBuffer(new TypedValue((int)DxfCode.Text, text)); x.Data = values;
     }
     /// <summary>
     /// Rewrites the caption only while it still equals the text stored with its tag. With "1:200"
@@ -722,7 +722,7 @@ internal static class OfficeSheetCad
         if (!caption.IsWriteEnabled) caption.UpgradeOpen();
         caption.Contents = scaleText;
         tag.UpgradeOpen();
-        using var updatedTag = new ResultBuffer(new TypedValue(1, scaleText));
+        using var updatedTag = new ResultBuffer(new TypedValue((int)DxfCode.Text, scaleText));
         tag.Data = updatedTag;
     }
     /// <summary>
@@ -1299,10 +1299,10 @@ internal static class OfficeSheetCad
             // The Xrecord is created and registered only the first time.
             if (!dictionary.Contains(LayerOverrideMarker)) { dictionary.SetAt(LayerOverrideMarker, data); tr.AddNewlyCreatedDBObject(data, true); }
             // Only overrides for layers that still exist are saved, so stale handles drop out.
-            TypedValue[] values = layers.Where(entry => overrides.ContainsKey(entry.Item1.Handle.ToString())).Select(entry => entry.Item1.Handle.ToString()).Select(key => new TypedValue(1, (overrides[key] ? "+" : "-") + key)).ToArray();
+            TypedValue[] values = layers.Where(entry => overrides.ContainsKey(entry.Item1.Handle.ToString())).Select(entry => entry.Item1.Handle.ToString()).Select(key => new TypedValue((int)DxfCode.Text, (overrides[key] ? "+" : "-") + key)).ToArray();
             // With no overrides a single "0" is stored, which LayerOverrides skips because it has
             // no sign.
-            using var doneData = new ResultBuffer(values.Length == 0 ? new[] { new TypedValue(1, "0") } : values);
+            using var doneData = new ResultBuffer(values.Length == 0 ? new[] { new TypedValue((int)DxfCode.Text, "0") } : values);
             data.Data = doneData;
             tr.Commit();
         }

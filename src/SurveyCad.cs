@@ -177,8 +177,8 @@ namespace Valbeno.OfficeTools
             var record = new Xrecord { XlateReferences = true };
             dict.SetAt(MetadataKey, record);
             tr.AddNewlyCreatedDBObject(record, true);
-            var values = new List<TypedValue> { new TypedValue(1, data.ToString(SaveOptions.DisableFormatting)) };
-            foreach (var id in references) values.Add(new TypedValue(330, id));
+            var values = new List<TypedValue> { new TypedValue((int)DxfCode.Text, data.ToString(SaveOptions.DisableFormatting)) };
+            foreach (var id in references) values.Add(new TypedValue((int)DxfCode.SoftPointerId, id));
             using var buffer = new ResultBuffer(values.ToArray()); record.Data = buffer;
         }
 

@@ -27,7 +27,7 @@ using Autodesk.AutoCAD.ApplicationServices; using Autodesk.AutoCAD.Runtime; usin
                 if (request.SelectExisting) {
                     // The order of the resulting ObjectIds is the AutoCAD selection-set order; no extra sorting
                     // is allowed because sorting by X/Y could silently change the requested survey-point order.
-                    var selection = doc.Editor.GetSelection(new PromptSelectionOptions { MessageForAdding = "\nاختر نقاطًا/بلوكات بترتيب مجموعة الاختيار: " }, new SelectionFilter(new[] { new TypedValue(-4,"<OR"), new TypedValue(0,"POINT"), new TypedValue(0,"INSERT"), new TypedValue(-4,"OR>") }));
+                    var selection = doc.Editor.GetSelection(new PromptSelectionOptions { MessageForAdding = "\nاختر نقاطًا/بلوكات بترتيب مجموعة الاختيار: " }, new SelectionFilter(new[] { new TypedValue((int)DxfCode.Operator,"<OR"), new TypedValue((int)DxfCode.Start,"POINT"), new TypedValue((int)DxfCode.Start,"INSERT"), new TypedValue((int)DxfCode.Operator,"OR>") }));
                     // Returning inside try still runs the finally block, which regenerates and
                     // reports this message.
                     if (selection.Status != PromptStatus.OK) { result = "أُلغي الاختيار دون حفظ أو تصدير."; return; }

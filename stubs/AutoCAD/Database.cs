@@ -384,7 +384,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public enum DxfCode { Text = 1, XRefPath = 1, AttributeTag = 2, BlockName = 2, LayerName = 8, Int16 = 70, Int32 = 90, Real = 40, ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, BinaryChunk = 310, Start = 0, Operator = -4 }
+    public enum DxfCode { Text = 1, XRefPath = 1, AttributeTag = 2, BlockName = 2, LayerName = 8, Int16 = 70, Int32 = 90, Real = 40, ExtendedDataAsciiString = 1000, ExtendedDataRegAppName = 1001, BinaryChunk = 310, SoftPointerId = 330, Start = 0, Operator = -4 }
 
     public readonly struct TypedValue
     {

@@ -845,16 +845,16 @@ internal static class OfficeSheetCad
         var blocks = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
         if (blocks.Has(FrameName)) { var existing = (BlockTableRecord)tr.GetObject(blocks[FrameName], OpenMode.ForRead); if (!Tagged(existing, tr, SheetMarker)) throw new ArgumentException("اسم بلوك الإطار مستخدم لبلوك آخر."); return existing.ObjectId; }
         if (!File.Exists(path)) throw new FileNotFoundException("قالب الإطار المرفق غير موجود.", path);
-        using var q = new Database(false, true);
-        q.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, false, null);
+        using var source = new Database(false, true);
+        source.ReadDwgFile(path, FileOpenMode.OpenForReadAndAllShare, false, null);
         var ids = new ObjectIdCollection();
         // Finishes reading the file into memory before the side database is used further.
-        q.CloseInput(true);
-        using (Transaction ct = q.TransactionManager.StartTransaction()) { foreach (ObjectId id in (BlockTableRecord)ct.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(q), OpenMode.ForRead)) if (!TemplateOmissions.Contains(id.Handle.ToString()) && ct.GetObject(id, OpenMode.ForRead) is not Viewport) ids.Add(id); }
+        source.CloseInput(true);
+        using (Transaction ct = source.TransactionManager.StartTransaction()) { foreach (ObjectId id in (BlockTableRecord)ct.GetObject(SymbolUtilityServices.GetBlockModelSpaceId(source), OpenMode.ForRead)) if (!TemplateOmissions.Contains(id.Handle.ToString()) && ct.GetObject(id, OpenMode.ForRead) is not Viewport) ids.Add(id); }
         var block = new BlockTableRecord { Name = FrameName, Origin = Point3d.Origin, Units = UnitsValue.Millimeters };
         blocks.UpgradeOpen(); ObjectId blockId = blocks.Add(block); tr.AddNewlyCreatedDBObject(block, true); Tag(block, tr, SheetMarker);
         // Ignore keeps the drawing's own records when names clash during the clone.
-        var map = new IdMapping(); q.WblockCloneObjects(ids, blockId, map, DuplicateRecordCloning.Ignore, false);
+        var map = new IdMapping(); source.WblockCloneObjects(ids, blockId, map, DuplicateRecordCloning.Ignore, false);
         foreach (ObjectId id in block) ((Entity)tr.GetObject(id, OpenMode.ForWrite)).LayerId = db.LayerZero;
         return blockId;
     }
@@ -870,12 +870,12 @@ internal static class OfficeSheetCad
         // Settings are changed on a copy and then copied back onto the layout.
         using var s = new PlotSettings(false); s.CopyFrom(target);
         v.SetPlotConfigurationName(s, "DWG To PDF.pc3", null); v.RefreshLists(s);
-        string Landscape = Dim(f.Paper.X) + "_x_" + Dim(f.Paper.Y);
-        string Portrait = Dim(f.Paper.Y) + "_x_" + Dim(f.Paper.X);
+        string landscape = Dim(f.Paper.X) + "_x_" + Dim(f.Paper.Y);
+        string portrait = Dim(f.Paper.Y) + "_x_" + Dim(f.Paper.X);
         var names = v.GetCanonicalMediaNameList(s).Cast<string>().ToList();
-        string media = names.FirstOrDefault(m => m.IndexOf("full_bleed", StringComparison.OrdinalIgnoreCase) >= 0 && m.Contains(Landscape));
+        string media = names.FirstOrDefault(m => m.IndexOf("full_bleed", StringComparison.OrdinalIgnoreCase) >= 0 && m.Contains(landscape));
         bool rotate = false;
-        if (media == null) { media = names.FirstOrDefault(m => m.IndexOf("full_bleed", StringComparison.OrdinalIgnoreCase) >= 0 && m.Contains(Portrait)); rotate = media != null; }
+        if (media == null) { media = names.FirstOrDefault(m => m.IndexOf("full_bleed", StringComparison.OrdinalIgnoreCase) >= 0 && m.Contains(portrait)); rotate = media != null; }
         if (media == null) throw new ArgumentException("لم يتوفر مقاس الورق ISO Full Bleed في جهاز DWG To PDF.pc3.");
         v.SetCanonicalMediaName(s, media); v.SetPlotPaperUnits(s, PlotPaperUnit.Millimeters); v.SetPlotRotation(s, rotate ? PlotRotation.Degrees090 : PlotRotation.Degrees000); v.SetPlotType(s, Autodesk.AutoCAD.DatabaseServices.PlotType.Layout);
         v.SetUseStandardScale(s, true); v.SetStdScaleType(s, StdScaleType.StdScale1To1);
@@ -949,7 +949,7 @@ internal static class OfficeSheetCad
     static ObjectId AddViewport(Database db, Transaction tr, BlockTableRecord paper, ObjectId layer, Frame f, Extents2d range, double? presentationScale, bool bottom, bool qr)
     {
         Extents2d area = ViewArea(f, presentationScale != null, bottom, qr);
-        var v = new Viewport { }; v.SetDatabaseDefaults(db);
+        var v = new Viewport(); v.SetDatabaseDefaults(db);
         v.CenterPoint = new Point3d((area.MinPoint.X + area.MaxPoint.X) / 2, (area.MinPoint.Y + area.MaxPoint.Y) / 2, 0);
         v.Width = area.MaxPoint.X - area.MinPoint.X; v.Height = area.MaxPoint.Y - area.MinPoint.Y;
         if (presentationScale != null) { v.Width = Math.Min(v.Width, (range.MaxPoint.X - range.MinPoint.X) * presentationScale.Value); v.Height = Math.Min(v.Height, (range.MaxPoint.Y - range.MinPoint.Y) * presentationScale.Value); }

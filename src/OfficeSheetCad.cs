@@ -1078,11 +1078,11 @@ internal static class OfficeSheetCad
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 ObjectId paperLayer = Layer(db, tr, PaperLayer, true), viewLayer = Layer(db, tr, ViewLayer, false);
-                var layoutTable = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
+                var layerTable = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
                 var layerRoles = new List<Tuple<ObjectId, int>>();
                 // Layers are ranked proofing exclusion first, then item role, then layer-name
                 // role.
-                foreach (ObjectId id in layoutTable) { var layer = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead); int role = hiddenByProofing.Contains(layer.Name) ? 0 : roleByLayer.TryGetValue(layer.Name, out int f) ? f : Role(layer.Name); layerRoles.Add(Tuple.Create(id, role)); }
+                foreach (ObjectId id in layerTable) { var layer = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead); int role = hiddenByProofing.Contains(layer.Name) ? 0 : roleByLayer.TryGetValue(layer.Name, out int itemRole) ? itemRole : Role(layer.Name); layerRoles.Add(Tuple.Create(id, role)); }
                 ObjectId template = Template(db, tr, opt.TemplatePath);
                 ObjectId project = OfficeProjectLogo.CadSymbol(db, tr, OfficeProjectLogo.Read(db));
                 foreach (OfficeSheetKind kind in kinds)
@@ -1191,8 +1191,8 @@ internal static class OfficeSheetCad
         if (layout.ExtensionDictionary.IsNull) return result;
         var dictionary = (DBDictionary)tr.GetObject(layout.ExtensionDictionary, OpenMode.ForRead);
         if (!dictionary.Contains(LayerOverrideMarker)) return result;
-        using ResultBuffer doneData = ((Xrecord)tr.GetObject(dictionary.GetAt(LayerOverrideMarker), OpenMode.ForRead)).Data;
-        if (doneData != null) foreach (TypedValue value in doneData)
+        using ResultBuffer buffer = ((Xrecord)tr.GetObject(dictionary.GetAt(LayerOverrideMarker), OpenMode.ForRead)).Data;
+        if (buffer != null) foreach (TypedValue value in buffer)
         {
             string marker = value.Value as string;
             if (marker?.Length > 1 && (marker[0] == '+' || marker[0] == '-')) result[marker.Substring(1)] = marker[0] == '+';
@@ -1229,7 +1229,7 @@ internal static class OfficeSheetCad
         var roleByLayer = items.ToDictionary(OfficeStandard.LayerFor, item => item.Excluded == 0 ? Role(item) : 0, StringComparer.OrdinalIgnoreCase);
         return (((LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead)).Cast<ObjectId>().Select(id => (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead))
             .Where(layer => layer.Name != PaperLayer && layer.Name != ViewLayer)
-            .Select(layer => Tuple.Create(layer, roleByLayer.TryGetValue(layer.Name, out int f) ? f : Role(layer.Name))).ToList());
+            .Select(layer => Tuple.Create(layer, roleByLayer.TryGetValue(layer.Name, out int itemRole) ? itemRole : Role(layer.Name))).ToList());
     }
 
     /// <summary>
@@ -1302,8 +1302,8 @@ internal static class OfficeSheetCad
             TypedValue[] values = layers.Where(entry => overrides.ContainsKey(entry.Item1.Handle.ToString())).Select(entry => entry.Item1.Handle.ToString()).Select(key => new TypedValue((int)DxfCode.Text, (overrides[key] ? "+" : "-") + key)).ToArray();
             // With no overrides a single "0" is stored, which LayerOverrides skips because it has
             // no sign.
-            using var doneData = new ResultBuffer(values.Length == 0 ? new[] { new TypedValue((int)DxfCode.Text, "0") } : values);
-            data.Data = doneData;
+            using var buffer = new ResultBuffer(values.Length == 0 ? new[] { new TypedValue((int)DxfCode.Text, "0") } : values);
+            data.Data = buffer;
             tr.Commit();
         }
         catch

@@ -132,13 +132,13 @@ internal static class OfficeShopCad
             if (isBlock ? !IsOrdinaryBlock(e) : e is not Hatch) continue;
             var layer = (LayerTableRecord)tr.GetObject(e.LayerId, OpenMode.ForRead);
             if (layer.IsOff || layer.IsFrozen) continue;
-            OfficeItem? it = ItemFor(e);
+            OfficeItem? item = ItemFor(e);
             // With a seed item, membership is the same item id. Without one, only unlinked
             // entities qualify: blocks need the same definition and layer, and hatches must pass
             // HatchMatches.
-            bool connected = seedItem == null ? it == null && (isBlock
+            bool connected = seedItem == null ? item == null && (isBlock
                 ? BlockDefinition((BlockReference)e) == seedDefinition && string.Equals(e.Layer, seed.Layer, StringComparison.OrdinalIgnoreCase)
-                : HatchMatches((Hatch)seed, (Hatch)e)) : it?.Id == seedItem.Id;
+                : HatchMatches((Hatch)seed, (Hatch)e)) : item?.Id == seedItem.Id;
             if (!connected) continue;
             if (isBlock)
             {

@@ -130,8 +130,7 @@ namespace Valbeno.OfficeTools
             Action start = () =>
             {
                 AcademyAccess.Require();
-                var activeDocument = Application.DocumentManager.MdiActiveDocument;
-                if (doc == null || doc != activeDocument)
+                if (doc == null || doc != Application.DocumentManager.MdiActiveDocument)
                     throw new System.ArgumentException(
                         "افتح قسم الرسومات التنفيذية في الرسم الحالي.");
                 var scaleValue = ToolControls.Number(scale);
@@ -144,7 +143,8 @@ namespace Valbeno.OfficeTools
                 // metre drawing it is 2.5 × 100 × 1 / 1000 = 0.25; in a millimetre drawing it is
                 // 2.5 × 100 × 1000 / 1000 = 250. The Category array follows the combo box order,
                 // so the first, automatic entry maps to null.
-                var request = new ShopCalloutRequest
+                // Replaces any earlier request that was never consumed.
+                OfficeShopCommands.Pending = new ShopCalloutRequest
                 {
                     Document = doc,
                     Units = modelUnits,
@@ -162,8 +162,6 @@ namespace Valbeno.OfficeTools
                     }[category.SelectedIndex],
                     Completed = text => status.Text = text
                 };
-                // Replaces any earlier request that was never consumed.
-                OfficeShopCommands.Pending = request;
                 doc.SendStringToExecute("MOTCALLOUT ", true, false, false);
             };
             ToolControls.Button(panel, "إنشاء Callout لبلوكات أو هاتشات", start);
@@ -231,10 +229,9 @@ namespace Valbeno.OfficeTools
                 ed.WriteMessage("\n" + data.Label + " | " + data.Quantity);
                 // The wording of the first prompt depends on whether the reference turned out to
                 // be a block or a hatch.
-                var designate = data.IsBlock
+                var first = ed.GetPoint(data.IsBlock
                         ? "\nاختر قرب البلوك الذي يبدأ منه الليدر: "
-                        : "\nحدد نقطة اتصال الليدر بالهاتش: ";
-                var first = ed.GetPoint(designate);
+                        : "\nحدد نقطة اتصال الليدر بالهاتش: ");
                 if (first.Status != PromptStatus.OK)
                     return;
                 var second = ed.GetPoint("\nحدد مركز دائرة الكول آوت: ");
@@ -242,10 +239,9 @@ namespace Valbeno.OfficeTools
                     return;
                 OfficeShopCad.Draw(db, data, first.Value, second.Value,
                     request.TextHeight, request.Connect, request.Category);
-                var completion = data.Label + " | " + data.Quantity +
-                    " | عناصر مطابقة: " + data.Count;
                 // The panel status receives the label, the quantity and the match count.
-                request.Completed?.Invoke(completion);
+                request.Completed?.Invoke(data.Label + " | " + data.Quantity +
+                    " | عناصر مطابقة: " + data.Count);
                 ed.Regen();
             }
             catch (System.Exception ex)

@@ -153,8 +153,8 @@ namespace Valbeno.OfficeTools {
 			if (string.IsNullOrWhiteSpace(input)) return 0;
 			// Arabic-Indic and extended Arabic-Indic digits become ASCII, and the Arabic decimal
 			// separator or a comma becomes a point, e.g. 1,5 m is read as 1.5 m.
-			var arabicIndic = new string(input.Trim().Select(c => c >= '\u0660' && c <= '\u0669' ? (char)('0' + c - 0x660) : c >= '\u06F0' && c <= '\u06F9' ? (char)('0' + c - 0x6F0) : c == '\u066B' || c == ',' ? '.' : c).ToArray());
-			var match = Regex.Match(arabicIndic, @"^([0-9]*\.?[0-9]+)\s*(mm|cm|m|مم|سم|متر|م)?$", RegexOptions.IgnoreCase);
+			var normalized = new string(input.Trim().Select(c => c >= '\u0660' && c <= '\u0669' ? (char)('0' + c - 0x660) : c >= '\u06F0' && c <= '\u06F9' ? (char)('0' + c - 0x6F0) : c == '\u066B' || c == ',' ? '.' : c).ToArray());
+			var match = Regex.Match(normalized, @"^([0-9]*\.?[0-9]+)\s*(mm|cm|m|مم|سم|متر|م)?$", RegexOptions.IgnoreCase);
 			if (!match.Success || !double.TryParse(match.Groups[1].Value, NumberStyles.Float, CultureInfo.InvariantCulture, out double value)) return 0;
 			string unit = match.Groups[2].Value.ToLowerInvariant();
 			// E.g. 250 mm gives 0.25 and 30 cm gives 0.3.

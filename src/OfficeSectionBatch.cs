@@ -67,19 +67,19 @@ internal static class OfficeSectionBatch
         var result = new List<Entry>();
         // Rows with zero or negative quantity produce no entry.
         List<OfficeQuantity> rows = quantities.Where(row => row.Quantity > 0).ToList();
-        List<OfficeItem> plants = rows.Where(q => q.Item.IsPergola).Select(q => q.Item).ToList();
+        List<OfficeItem> pergolas = rows.Where(q => q.Item.IsPergola).Select(q => q.Item).ToList();
         var drawnSizes = new Dictionary<string, HashSet<Tuple<double, double>>>();
-        if (db != null && plants.Count > 0)
+        if (db != null && pergolas.Count > 0)
         {
             // Both lookups need distinct keys: a repeated Id, or two items mapping to the same
             // layer ignoring case, makes ToDictionary throw before the scan starts.
-            Dictionary<string, OfficeItem> byLink = plants.ToDictionary(item => item.Id);
-            Dictionary<string, OfficeItem> byLayer = plants.ToDictionary(
+            Dictionary<string, OfficeItem> byLink = pergolas.ToDictionary(item => item.Id);
+            Dictionary<string, OfficeItem> byLayer = pergolas.ToDictionary(
                 OfficeStandard.LayerFor, StringComparer.OrdinalIgnoreCase);
             using Transaction transaction = db.TransactionManager.StartTransaction();
-            var block = (BlockTableRecord)transaction.GetObject(
+            var model = (BlockTableRecord)transaction.GetObject(
                 SymbolUtilityServices.GetBlockModelSpaceId(db), OpenMode.ForRead)!;
-            foreach (ObjectId id in block)
+            foreach (ObjectId id in model)
             {
                 // Table derives from BlockReference in AutoCAD, so it is excluded explicitly.
                 if (transaction.GetObject(id, OpenMode.ForRead) is not BlockReference reference
@@ -344,9 +344,9 @@ internal static class OfficeSectionBatch
                     drawing.Labels.Max(l => l.Position.Y + l.Height));
                 // The offset moves the drawing's own bounds so its left edge sits at cursor and
                 // its top at row.
-                Point3d block = origin + new Vector3d(
+                Point3d insertion = origin + new Vector3d(
                     (cursor - minX) * units, (row - maxY) * units, 0);
-                ids.Add(OfficeSectionCommands.Draw(db, drawing, block, units));
+                ids.Add(OfficeSectionCommands.Draw(db, drawing, insertion, units));
                 // Drawings are separated by 0.65. With widths 2 and 3, the first three start at 0,
                 // 2.65 and 6.65.
                 cursor += (maxX - minX) + .65;

@@ -39,17 +39,17 @@ namespace Valbeno.OfficeTools
             left.Children.Add(controls);
             // These item strings double as the keys that Show compares with each entry's Group, so
             // they must match the group values used when the entries are built.
-            ComboBox tabs = new ComboBox { ItemsSource = new[] { "Planting", "Irrigation", "Lighting" }, SelectedIndex = 0 };
-            ToolControls.Field(controls, "التصنيف", tabs);
-            StackPanel pfPanel = new StackPanel();
-            controls.Children.Add(pfPanel);
+            ComboBox category = new ComboBox { ItemsSource = new[] { "Planting", "Irrigation", "Lighting" }, SelectedIndex = 0 };
+            ToolControls.Field(controls, "التصنيف", category);
+            StackPanel plantFamilyPanel = new StackPanel();
+            controls.Children.Add(plantFamilyPanel);
             ComboBox plantFamily = new ComboBox();
             // Each pair is a Tag compared with an entry's PlantGroup, followed by the label shown.
             // The first Tag is empty, which Show treats as no plant-group filter.
             foreach (string[] item in new[] { new[] { "", "كل رسومات الزراعة" }, new[] { "Trees", "الأشجار" }, new[] { "Shrubs", "الشجيرات" }, new[] { "Ground cover", "الغطاء الأرضي والأعشاب" }, new[] { "Palms and lookalikes", "النخيل وأشباه النخيل" }, new[] { "Architectural", "العصاريات والنباتات المعمارية" } })
                 plantFamily.Items.Add(new ComboBoxItem { Tag = item[0], Content = item[1] });
             plantFamily.SelectedIndex = 0;
-            ToolControls.Field(pfPanel, "مجموعة النباتات", plantFamily);
+            ToolControls.Field(plantFamilyPanel, "مجموعة النباتات", plantFamily);
             TextBox search = ToolControls.Input("");
             ToolControls.Field(controls, "بحث باسم النبات أو التفصيلة", search);
             TextBlock count = new TextBlock { Margin = new Thickness(0, 0, 0, 6) };
@@ -96,12 +96,12 @@ namespace Valbeno.OfficeTools
             };
             void Show()
             {
-                string type = (string)tabs.SelectedItem;
+                string type = (string)category.SelectedItem;
                 // Outside Planting the plant group is forced to empty, so a leftover plant-family
                 // choice can't hide irrigation or lighting entries.
                 string plantType = type == "Planting" ? (string)((ComboBoxItem)plantFamily.SelectedItem).Tag : "";
                 string query = SectionPlantProfile.Normalize(search.Text);
-                pfPanel.Visibility = type == "Planting" ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                plantFamilyPanel.Visibility = type == "Planting" ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                 // An entry passes when its Group equals the tab, the plant group is empty or
                 // equal, and the normalized query occurs in SearchText under ordinal comparison.
                 // An empty query matches every entry, since IndexOf of an empty string returns 0.
@@ -113,7 +113,7 @@ namespace Valbeno.OfficeTools
                 // and the button.
                 list.ItemsSource = filtered; if (list.Items.Count > 0) list.SelectedIndex = 0;
             }
-            tabs.SelectionChanged += (s, e) => Show();
+            category.SelectionChanged += (s, e) => Show();
             plantFamily.SelectionChanged += (s, e) => Show();
             // The last Show call fills the list once, after every handler is attached, so the
             // first selection also reaches the preview.

@@ -176,8 +176,7 @@ internal sealed class OfficeSectionView : Window
         // The sleeve boxes live on the sleeve tab, which is built once, so only their keys survive
         // the reset.
         foreach (var key in fields.Keys.Where(k => k != "sleeve" && k != "pipe" && k != "cover").ToArray()) fields.Remove(key);
-        string artifacts = SectionLibrary.ProjectFiles[kind];
-        note.Text = artifacts + (initial is not null && initial.Kind == kind && !string.IsNullOrWhiteSpace(initial.ItemName)
+        note.Text = SectionLibrary.ProjectFiles[kind] + (initial is not null && initial.Kind == kind && !string.IsNullOrWhiteSpace(initial.ItemName)
             ? "\n" + initial.ItemCode + " — " + initial.ItemName : "");
         // Templates 11 and above hide both layer editors and the panel holding the sleeve
         // selector, and get a reduced three-field form.

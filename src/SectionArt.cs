@@ -22,7 +22,7 @@ static class SectionArt
     /// <summary>
     /// Loaded on the first access to Details or Plant and then kept for later calls.
     /// </summary>
-    static readonly Lazy<SectionArt.Catalog> Source = new(Load);
+    static readonly Lazy<Catalog> Source = new(Load);
     /// <summary>
     /// Keyed by each plant element's id attribute; ToDictionary throws if two elements share an id.
     /// </summary>
@@ -125,16 +125,16 @@ static class SectionArt
         var catalog = new Catalog();
         foreach (var item in doc.Root!.Elements())
         {
-            var g = ReadStrokes(item);
+            var strokes = ReadStrokes(item);
             // Strokes are read before this branch so plants and details share the same parsing.
             // Plant elements go only into Plants, and continue skips the detail handling for them.
-            if (item.Name == "plant") { catalog.Plants.Add((string)item.Attribute("id")!, g); continue; }
-            var d = new SectionDrawing { Title = (string)item.Attribute("title")! };
-            d.Strokes.AddRange(g);
-            d.Labels.AddRange(item.Elements("t").Select(t => new SectionDrawing.Label(
+            if (item.Name == "plant") { catalog.Plants.Add((string)item.Attribute("id")!, strokes); continue; }
+            var drawing = new SectionDrawing { Title = (string)item.Attribute("title")! };
+            drawing.Strokes.AddRange(strokes);
+            drawing.Labels.AddRange(item.Elements("t").Select(t => new SectionDrawing.Label(
                 Parse((string)t.Attribute("x")!), Parse((string)t.Attribute("y")!),
                 t.Value, Parse((string)t.Attribute("h")!), Parse((string)t.Attribute("a")!))));
-            catalog.Details.Add(new Entry((string)item.Attribute("title")!, (string)item.Attribute("group")!, d));
+            catalog.Details.Add(new Entry((string)item.Attribute("title")!, (string)item.Attribute("group")!, drawing));
         }
         return catalog;
     }

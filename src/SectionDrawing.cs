@@ -244,7 +244,7 @@ internal sealed class SectionDrawing
             }
             else
             {
-                int trees = Math.Max(1, (int)(o.Width / .35)); for (int i = 0; i < trees; i++) Crown(-half + (i + .5) * o.Width / trees, o.Height, 3, o.Width / trees * .82, 0, profile);
+                int plants = Math.Max(1, (int)(o.Width / .35)); for (int i = 0; i < plants; i++) Crown(-half + (i + .5) * o.Width / plants, o.Height, 3, o.Width / plants * .82, 0, profile);
             }
             // The soil band starts under the turf thickness, or at grade when there is no turf.
             Band(-half, half, -turfHeight, -turfHeight - o.SoilCm / 100, 32, 1); LabelAt(-half, .48 * textHeight, SectionLibrary.DrawingText(o.SoilName ?? "Planting soil mix") + " " + F(o.SoilCm) + " cm", .9);
@@ -286,13 +286,13 @@ internal sealed class SectionDrawing
             // Rotation of 0.46 rad about the origin, then a move to the head's pivot at (0.3 *
             // width, height + 0.5 * width). The lamp and fin points are written unrotated.
             double x = width * .3, y = height + width * .5;
-            Point2d transform(Point2d p) => new Point2d(x + p.X * Math.Cos(.46) - p.Y * Math.Sin(.46), y + p.X * Math.Sin(.46) + p.Y * Math.Cos(.46));
+            Point2d Transform(Point2d p) => new Point2d(x + p.X * Math.Cos(.46) - p.Y * Math.Sin(.46), y + p.X * Math.Sin(.46) + p.Y * Math.Cos(.46));
             Band(-reach, reach, 0, -depth, 8, 1);
-            Point2d[] lamp = { new(-width * .68, -width * .42), new(width * .72, -width * .42), new(width * .81, -width * .33), new(width * .81, width * .33), new(width * .72, width * .42), new(-width * .68, width * .42), new(-width * .68, -width * .42) }; Path(7, lamp.Select(transform).ToArray());
+            Point2d[] lamp = { new(-width * .68, -width * .42), new(width * .72, -width * .42), new(width * .81, -width * .33), new(width * .81, width * .33), new(width * .72, width * .42), new(-width * .68, width * .42), new(-width * .68, -width * .42) }; Path(7, lamp.Select(Transform).ToArray());
             // Four fin lines at steps of 9.2% of the width, plus a colour 4 line near the front of
             // the head.
-            for (int i = 0; i < 4; i++) Path(8, transform(new Point2d((-.59 + i * .092) * width, -.41 * width)), transform(new Point2d((-.59 + i * .092) * width, .41 * width)));
-            Path(4, transform(new Point2d(.65 * width, -.34 * width)), transform(new Point2d(.65 * width, .34 * width)));
+            for (int i = 0; i < 4; i++) Path(8, Transform(new Point2d((-.59 + i * .092) * width, -.41 * width)), Transform(new Point2d((-.59 + i * .092) * width, .41 * width)));
+            Path(4, Transform(new Point2d(.65 * width, -.34 * width)), Transform(new Point2d(.65 * width, .34 * width)));
             Oval(x - width * .1, height, width * .26, width * .26, 8); Oval(x - width * .1, height, width * .12, width * .12, 7);
             if (o.Kind == 11)
             {

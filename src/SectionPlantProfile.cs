@@ -224,7 +224,7 @@ namespace Valbeno.OfficeTools {
                     if (!Prefix.ContainsKey(scientific)) Prefix.Add(scientific, profile);
                 }
                 foreach (SectionPlantProfile profile in all)
-                    foreach (string @alias in profile.aliases.Where(a => a.Length > 0)) {
+                    foreach (string alias in profile.aliases.Where(a => a.Length > 0)) {
                         if (!Exact.ContainsKey(alias)) Exact.Add(alias, profile);
                         // Prefix gets only multi-word aliases and, for kind 2 and 3, the genus;
                         // any other single-word alias matches only exactly.

@@ -160,9 +160,9 @@ namespace Valbeno.OfficeTools
         /// </summary>
         static XElement RowHeader(string role, SurveyBatch batch, SurveyRow row)
         {
-            var x = Header(role, batch.BatchId, batch.Options);
-            x.Add(new XAttribute("number", row.Number), new XAttribute("name", row.Name), new XAttribute("x", row.Position.X), new XAttribute("y", row.Position.Y), new XAttribute("z", row.Position.Z));
-            return x;
+            var header = Header(role, batch.BatchId, batch.Options);
+            header.Add(new XAttribute("number", row.Number), new XAttribute("name", row.Name), new XAttribute("x", row.Position.X), new XAttribute("y", row.Position.Y), new XAttribute("z", row.Position.Z));
+            return header;
         }
 
         /// <summary>
@@ -191,12 +191,12 @@ namespace Valbeno.OfficeTools
             if (entity.ExtensionDictionary.IsNull) throw new ArgumentException("العنصر لا يتبع دفعة توقيع محفوظة.");
             var dict = (DBDictionary)tr.GetObject(entity.ExtensionDictionary, OpenMode.ForRead);
             if (!dict.Contains(MetadataKey)) throw new ArgumentException("العنصر لا يتبع دفعة توقيع محفوظة.");
-            using var b = ((Xrecord)tr.GetObject(dict.GetAt(MetadataKey), OpenMode.ForRead)).Data;
-            var values = b.AsArray();
+            using var buffer = ((Xrecord)tr.GetObject(dict.GetAt(MetadataKey), OpenMode.ForRead)).Data;
+            var values = buffer.AsArray();
             if (values.Length == 0) throw new InvalidDataException("بيانات دفعة التوقيع فارغة.");
-            var h = XElement.Parse((string)values[0].Value);
-            if ((int)h.Attribute("v") != 1 || (string)h.Attribute("coordinates") != "WCS") throw new InvalidDataException("إصدار أو نظام إحداثيات غير مدعوم.");
-            return (h, values.Skip(1).Select(v => (ObjectId)v.Value).ToList());
+            var header = XElement.Parse((string)values[0].Value);
+            if ((int)header.Attribute("v") != 1 || (string)header.Attribute("coordinates") != "WCS") throw new InvalidDataException("إصدار أو نظام إحداثيات غير مدعوم.");
+            return (header, values.Skip(1).Select(v => (ObjectId)v.Value).ToList());
         }
 
         /// <summary>
@@ -306,14 +306,14 @@ namespace Valbeno.OfficeTools
             using var tr = db.TransactionManager.StartTransaction();
             if (tr.GetObject(tableId, OpenMode.ForRead) is not Table table) throw new ArgumentException("اختر جدول توقيع تابعًا للأداة.");
             var meta = Metadata(table, tr);
-            var h = meta.Data;
+            var header = meta.Data;
             // The table record must have the Table role and an even number of references, one
             // point–label pair per row.
-            if ((string)h.Attribute("role") != "Table" || meta.References.Count % 2 != 0) throw new InvalidDataException("بيانات جدول التوقيع غير صالحة.");
-            var options = new SurveyOptions { StartNumber = (int)h.Attribute("start"), Decimals = (int)h.Attribute("decimals"), TextHeight = (double)h.Attribute("height"), Prefix = (string)h.Attribute("prefix"), TableTitle = (string)h.Attribute("title") };
+            if ((string)header.Attribute("role") != "Table" || meta.References.Count % 2 != 0) throw new InvalidDataException("بيانات جدول التوقيع غير صالحة.");
+            var options = new SurveyOptions { StartNumber = (int)header.Attribute("start"), Decimals = (int)header.Attribute("decimals"), TextHeight = (double)header.Attribute("height"), Prefix = (string)header.Attribute("prefix"), TableTitle = (string)header.Attribute("title") };
             // Options read from the drawing go through the same validation as new ones.
             options.Validate();
-            var batch = new SurveyBatch { BatchId = (string)h.Attribute("batch"), TableId = tableId, Options = options };
+            var batch = new SurveyBatch { BatchId = (string)header.Attribute("batch"), TableId = tableId, Options = options };
             for (int i = 0; i < meta.References.Count; i += 2)
             {
                 // Missing or erased points and labels stop the read instead of producing partial

@@ -59,11 +59,11 @@ using Autodesk.AutoCAD.ApplicationServices; using Autodesk.AutoCAD.Runtime; usin
                     // table.
                     if (pr.Status == PromptStatus.None) break;
                     if (pr.Status != PromptStatus.OK) { result = "أُلغيت الدفعة دون حفظ أو تصدير."; return; }
-                    var w = SurveyCad.PromptPointToWcs(pr.Value, doc.Editor.CurrentUserCoordinateSystem);
+                    var wcsPoint = SurveyCad.PromptPointToWcs(pr.Value, doc.Editor.CurrentUserCoordinateSystem);
                     // A point within 1e-9 drawing units of an earlier one counts as a duplicate
                     // and is skipped without ending the loop.
-                    if (points.Any(p => p.DistanceTo(w) <= 1e-9)) { doc.Editor.WriteMessage("\nالنقطة مكررة؛ لم تُضف. اختر نقطة أخرى أو Enter لإنهاء الإدخال."); continue; }
-                    points.Add(w); SurveyCad.PreviewPoint(doc.Database, tr, w, request.Options, points.Count - 1);
+                    if (points.Any(p => p.DistanceTo(wcsPoint) <= 1e-9)) { doc.Editor.WriteMessage("\nالنقطة مكررة؛ لم تُضف. اختر نقطة أخرى أو Enter لإنهاء الإدخال."); continue; }
+                    points.Add(wcsPoint); SurveyCad.PreviewPoint(doc.Database, tr, wcsPoint, request.Options, points.Count - 1);
                     doc.TransactionManager.QueueForGraphicsFlush(); doc.Editor.Regen();
                 }
                 if (points.Count == 0) { result = "لم تُحدد أي نقطة؛ لم يتغير الرسم أو الملف."; return; }

@@ -53,8 +53,8 @@ internal static class OfficeSiteSymbols
             // between y = ±0.13 to leave the label box clear, so x = 0.4 is drawn whole while x =
             // 0.3 is drawn in two pieces.
             for (int i = -4; i <= 4; i++) { double p = i * .1;
-                if (System.Math.Abs(p) > .34) line(p, -.465, p, .465);
-                else { line(p, -.465, p, -.13); line(p, .13, p, .465); }}
+                if (System.Math.Abs(p) > .34) Line(p, -.465, p, .465);
+                else { Line(p, -.465, p, -.13); Line(p, .13, p, .465); }}
             // Four 0.08-wide posts are centred at (±0.41, ±0.41).
             foreach (int x in new[] { -1, 1 }) foreach (int y in new[] { -1, 1 }) Rectangle(x*.41-.04, y*.41-.04, x*.41+.04, y*.41+.04);
             Rectangle(-.34, -.13, .34, .13); Text(-.07, .14);
@@ -69,12 +69,12 @@ internal static class OfficeSiteSymbols
             if (glyph == "bench")
             {
                 Rectangle(-.44, -depth*.7, .44, depth*.7);
-                for (int i=-2;i<=2;i++) line(-.44, depth*i*.23, .44, depth*i*.23);
+                for (int i=-2;i<=2;i++) Line(-.44, depth*i*.23, .44, depth*i*.23);
                 foreach (int x in new[] { -1, 1 }) Rectangle(x*.39-.035, -depth*.9, x*.39+.035, depth*.9);
                 // The label sits 0.2 below the outline.
                 Text(-depth-.2, .14);
             }
-            else if (glyph == "bin") { Rectangle(-.44,-depth*.7,.44,depth*.7); Circle(depth*.54); line(-.22,0,.22,0); Text(-depth-.2,.14); }
+            else if (glyph == "bin") { Rectangle(-.44,-depth*.7,.44,depth*.7); Circle(depth*.54); Line(-.22,0,.22,0); Text(-depth-.2,.14); }
             else { Rectangle(-.44,-depth*.7,.44,depth*.7); Circle(depth*.5); Circle(depth*.16); Hole(.27, depth*.43, .025); Text(-depth-.2, .14); }
         }
         else
@@ -82,15 +82,15 @@ internal static class OfficeSiteSymbols
             // The default case covers "water" and any unlisted glyph.
             switch (glyph)
             {
-            case "bollard": Circle(.49,0,0); Circle(.39,0,0); Circle(.27,0,0); Hole(.29,.29,.028); foreach (double x in new double[] { -.12, 0, .12 }) line(x,-.19,x,.19); break;
+            case "bollard": Circle(.49,0,0); Circle(.39,0,0); Circle(.27,0,0); Hole(.29,.29,.028); foreach (double x in new double[] { -.12, 0, .12 }) Line(x,-.19,x,.19); break;
             case "pole":
                 Rectangle(-.48, -.48, .48, .48); Hole(.35, .35, .032);
                 Circle(.28); Circle(.18); Circle(.085);
-                Rectangle(-.12, .22, .12, .45); line(-.075, .26, -.075, .41); line(.075, .26, .075, .41);
+                Rectangle(-.12, .22, .12, .45); Line(-.075, .26, -.075, .41); Line(.075, .26, .075, .41);
                 break;
             case "wall":
                 Rectangle(-.5, -.36, .5, -.21); Rectangle(-.36, -.21, .36, .25); Arc(0, .03, .19, 0, 180);
-                line(-.35, .25, -.49, .45); line(.35, .25, .49, .45); line(-.16, .29, -.2, .45); line(.16, .29, .2, .45); Circle(.03, -.43, -.285); Circle(.03, .43, -.285);
+                Line(-.35, .25, -.49, .45); Line(.35, .25, .49, .45); Line(-.16, .29, -.2, .45); Line(.16, .29, .2, .45); Circle(.03, -.43, -.285); Circle(.03, .43, -.285);
                 break;
             case "step": case "linear":
                 // Step draws a deeper outline than linear.
@@ -106,8 +106,8 @@ internal static class OfficeSiteSymbols
                 Rectangle(-.24,-.42,.24,-.25); Circle(.038,-.43,-.21); Circle(.038,.43,-.21);
                 break;
             case "spike":
-                Rectangle(-.15,-.43,.15,-.1); Circle(.11,0,-.27); line(-.15,-.1,-.37,.09); line(.15,-.1,.37,.09);
-                Rectangle(-.37,.09,.37,.27); Rectangle(-.32,.13,.32,.23); line(-.34,.27,-.47,.47); line(.34,.27,.47,.47);
+                Rectangle(-.15,-.43,.15,-.1); Circle(.11,0,-.27); Line(-.15,-.1,-.37,.09); Line(.15,-.1,.37,.09);
+                Rectangle(-.37,.09,.37,.27); Rectangle(-.32,.13,.32,.23); Line(-.34,.27,-.47,.47); Line(.34,.27,.47,.47);
                 Circle(.05,-.19,.18); Circle(.05,.19,.18);
                 break;
             default:
@@ -130,7 +130,7 @@ internal static class OfficeSiteSymbols
             entity.SetDatabaseDefaults(db); entity.Layer = "0"; entity.ColorIndex = 0;
             definition.AppendEntity(entity); tr.AddNewlyCreatedDBObject(entity, true);
         }
-        void line(double x, double y, double a, double b) => Add(new Line(new Point3d(x, y, 0), new Point3d(a, b, 0)));
+        void Line(double x, double y, double a, double b) => Add(new Line(new Point3d(x, y, 0), new Point3d(a, b, 0)));
         void Rectangle(double x, double y, double a, double b)
         {
             // Builds a closed four-vertex outline from the opposite corners (x, y) and (a, b).

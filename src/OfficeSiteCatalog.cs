@@ -141,13 +141,13 @@ static class OfficeSiteCatalog
         var brand = Filter("الشركة", "كل الشركات", entries.Select(e => e.Brand));
         filterArea.Children.Add(filters);
 
-        var close = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
-        DockPanel.SetDock(close, Dock.Bottom);
-        root.Children.Add(close);
+        var footer = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
+        DockPanel.SetDock(footer, Dock.Bottom);
+        root.Children.Add(footer);
         var details = new TextBox { TextWrapping = TextWrapping.Wrap, IsReadOnly = true,
             MaxHeight = 90, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             Margin = new Thickness(0, 0, 0, 8) };
-        close.Children.Add(details);
+        footer.Children.Add(details);
 
         var grid = new DataGrid
         {
@@ -184,7 +184,6 @@ static class OfficeSiteCatalog
         Column("المقاس", nameof(OfficeSiteCatalogEntry.Size), new DataGridLength(140));
         Column("الرمز", nameof(OfficeSiteCatalogEntry.DrawingSymbol), new DataGridLength(90));
 
-        Button sourceButton = null;
         // The handler only launches the link after TrySource accepts it, so a stale or non-https
         // URL is never opened.
         void Source()
@@ -192,7 +191,7 @@ static class OfficeSiteCatalog
             if (TrySource(grid.SelectedItem as OfficeSiteCatalogEntry, out var source))
                 Process.Start(new ProcessStartInfo(source.AbsoluteUri) { UseShellExecute = true });
         }
-        sourceButton = ToolControls.Button(close, "فتح صفحة المنتج أو الكتالوج", Source);
+        var sourceButton = ToolControls.Button(footer, "فتح صفحة المنتج أو الكتالوج", Source);
         sourceButton.IsEnabled = false;
         // Material photos exist only for Hardscape. For every other category the preview panel is
         // never created and the selection handler skips the photo lookup.
@@ -228,7 +227,7 @@ static class OfficeSiteCatalog
                             selected.SourceUrl }
                         .Where(value => !string.IsNullOrWhiteSpace(value)));
         };
-        ToolControls.Button(close, "إضافة البنود المحددة إلى الرسم", () =>
+        ToolControls.Button(footer, "إضافة البنود المحددة إلى الرسم", () =>
         {
             var selected = grid.SelectedItems.Cast<OfficeSiteCatalogEntry>().ToList();
             // An empty selection raises an exception before add is called, so the window stays

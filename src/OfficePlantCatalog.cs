@@ -100,13 +100,13 @@ namespace Valbeno.OfficeTools
                     for (int n = 0; !free && n < suffixes.Length * suffixes.Length; n++) free = used.Add(key = stem + suffixes[n / suffixes.Length] + suffixes[n % suffixes.Length]);
                     if (!free) throw new ArgumentException("لا يوجد كود متاح للنبات " + entry.Botanical);
                 }
-                var it = CreateItem(entry, string.IsNullOrEmpty(destination) ? entry.Category : destination, key, units);
+                var item = CreateItem(entry, string.IsNullOrEmpty(destination) ? entry.Category : destination, key, units);
                 // Measured items get no symbol block.
-                if (!it.IsMeasured && !String.IsNullOrEmpty(entry.Symbol))
-                    it.BlockName = OfficeCad.ImportBlock(db, it, SymbolDrawing, entry.Symbol);
+                if (!item.IsMeasured && !String.IsNullOrEmpty(entry.Symbol))
+                    item.BlockName = OfficeCad.ImportBlock(db, item, SymbolDrawing, entry.Symbol);
                 // Adding to items lets a later entry with the same id reuse this item through
                 // ExistingItem.
-                OfficeCad.Save(db, it); items.Add(it); result.Add(it);
+                OfficeCad.Save(db, item); items.Add(item); result.Add(item);
             }
             return result;
         }

@@ -32,9 +32,9 @@ internal sealed class OfficePlantPhotos
     /// </summary>
     private static string InstallFolder(string directory)
     {
-        var assembly = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location)!;
-        var published = Path.Combine(assembly, "..", directory);
-        return Path.GetFullPath(Directory.Exists(published) ? published : Path.Combine(assembly, directory));
+        var assemblyFolder = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location)!;
+        var published = Path.Combine(assemblyFolder, "..", directory);
+        return Path.GetFullPath(Directory.Exists(published) ? published : Path.Combine(assemblyFolder, directory));
     }
     private static string UserFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Valbeno", "Plant Photos");
     internal OfficePlantPhotos(bool materials = false)

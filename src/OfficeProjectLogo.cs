@@ -80,15 +80,15 @@ internal static class OfficeProjectLogo
 
         using var source = File.OpenRead(picker.FileName);
         using var buffer = new MemoryStream();
-        var shared = Decode(source);
+        var decoded = Decode(source);
         // For example, a 960×540 decode gives factor 600/960 = 0.625 and a 600×338 result.
-        var factor = Math.Min(1, 600 / (double)Math.Max(shared.PixelWidth, shared.PixelHeight));
+        var factor = Math.Min(1, 600 / (double)Math.Max(decoded.PixelWidth, decoded.PixelHeight));
         // Max(1, …) keeps a very thin image from rounding to a zero-pixel side, which would be an
         // invalid bitmap size.
         var resized = Fit(
-            shared,
-            Math.Max(1, (int)Math.Round(shared.PixelWidth * factor)),
-            Math.Max(1, (int)Math.Round(shared.PixelHeight * factor)),
+            decoded,
+            Math.Max(1, (int)Math.Round(decoded.PixelWidth * factor)),
+            Math.Max(1, (int)Math.Round(decoded.PixelHeight * factor)),
             false);
         var encoder = new PngBitmapEncoder();
         encoder.Frames.Add(BitmapFrame.Create(resized));

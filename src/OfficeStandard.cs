@@ -95,8 +95,8 @@ internal static class OfficeStandard
         if (!string.IsNullOrWhiteSpace(item.BlockName)) { ValidateBlockName(item.BlockName); return item.BlockName; }
         // The descriptive part is taken from the botanical name, then the common name, then the
         // description, then the category.
-        string common = !string.IsNullOrWhiteSpace(item.Botanical) ? item.Botanical : !string.IsNullOrWhiteSpace(item.Common) ? item.Common : (string.IsNullOrWhiteSpace(item.Description) ? item.Category : item.Description);
-        string name = Part(item.Category) + "_" + Part(common) + "_" + Part(item.Code);
+        string descriptive = !string.IsNullOrWhiteSpace(item.Botanical) ? item.Botanical : !string.IsNullOrWhiteSpace(item.Common) ? item.Common : (string.IsNullOrWhiteSpace(item.Description) ? item.Category : item.Description);
+        string name = Part(item.Category) + "_" + Part(descriptive) + "_" + Part(item.Code);
         if (name.Length > 255)
         {
             byte[] hash; using (SHA256 sha = SHA256.Create()) hash = sha.ComputeHash(Encoding.UTF8.GetBytes(name));

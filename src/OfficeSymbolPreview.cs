@@ -47,16 +47,16 @@ internal static class OfficeSymbolPreview
         {
             context.DrawRectangle(Brushes.White, null, new Rect(0, 0, 300, 300));
             Pen pen = new(Brushes.DarkGreen, 1.2);
-            foreach (List<Point> source in paths)
+            foreach (List<Point> path in paths)
             {
                 StreamGeometry geometry = new();
                 using (StreamGeometryContext g = geometry.Open())
-                    for (int i = 0; i < source.Count; i++)
+                    for (int i = 0; i < path.Count; i++)
                     {
                         // The box centre maps to (150, 150), and Y is negated because WPF's Y axis
                         // points down. A point at maxX of a width-limited box lands at 150 + 138 =
                         // 288.
-                        Point p = new(150 + (source[i].X - (minX + maxX) / 2) * scale, 150 - (source[i].Y - (minY + maxY) / 2) * scale);
+                        Point p = new(150 + (path[i].X - (minX + maxX) / 2) * scale, 150 - (path[i].Y - (minY + maxY) / 2) * scale);
                         if (i == 0) g.BeginFigure(p, false, false); else g.LineTo(p, true, false);
                     }
                 geometry.Freeze(); context.DrawGeometry(null, pen, geometry);

@@ -95,11 +95,11 @@ internal sealed class OfficeFurnitureStudio : Grid
         var linkPanel = new StackPanel();
         // Each button opens its address through the shell, so the system's default handler decides
         // how it opens.
-        static void Link(string label, string url, ref StackPanel p) => ToolControls.Button(p, label, () =>
+        static void Link(string label, string url, StackPanel p) => ToolControls.Button(p, label, () =>
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true }));
-        Link("ألعاب الأطفال — ملفات KOMPAN", "https://www.kompan.com/en/us/inspiration/sectors/architects/architect-resources", ref linkPanel);
-        Link("الشازلونج — Landscape Forms", "https://www.landscapeforms.com/products/chill-chaise-lounge", ref linkPanel);
-        Link("الشمسيات — TUUCI", "https://www.tuuci.com/product/ocean-master-m1-crescent/", ref linkPanel);
+        Link("ألعاب الأطفال — ملفات KOMPAN", "https://www.kompan.com/en/us/inspiration/sectors/architects/architect-resources", linkPanel);
+        Link("الشازلونج — Landscape Forms", "https://www.landscapeforms.com/products/chill-chaise-lounge", linkPanel);
+        Link("الشمسيات — TUUCI", "https://www.tuuci.com/product/ocean-master-m1-crescent/", linkPanel);
         links.Content = linkPanel; form.Children.Add(links);
         var right = new DockPanel { Margin = new Thickness(8, 12, 12, 12) }; SetColumn(right, 1); Children.Add(right);
         var title = new TextBlock { Text = "معاينة المسقط", FontSize = 19, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 0, 0, 6) };
@@ -183,14 +183,14 @@ internal sealed class OfficeFurnitureStudio : Grid
         var round = (template.Key == "pergola" && index == 3) || (template.Key == "shade" && index == 0);
         var square = round || (template.Key == "pergola" && index == 1);
         // This style hides the width field and uses a fixed width of 0.67 below.
-        var pool = template.Key == "kitchen" && index == 0;
+        var linearKitchen = template.Key == "kitchen" && index == 0;
         var sunken = template.Key == "sunken" && index == 0;
         builtInFields.Visibility = Shown(sunken);
         sofaFields.Visibility = chairFields.Visibility = Shown(!sunken);
         gravelField.Visibility = Shown(gravel.IsChecked == true);
         floorModuleField.Visibility = Shown(floorFinish.SelectedIndex > 0);
         fireField.Visibility = Shown(middle.SelectedIndex == 1);
-        widthField.Visibility = Shown(!square && !pool);
+        widthField.Visibility = Shown(!square && !linearKitchen);
         lengthLabel.Text = sunken ? "عرض واجهة المدخل بالمتر" : round ? "القطر بالمتر" : square ? "طول الضلع بالمتر" : template.Key == "dining" ? "طول الطاولة بالمتر" : "الطول بالمتر";
         widthLabel.Text = sunken ? "عمق الجلسة بالمتر" : "العرض بالمتر";
         seatingFields.Visibility = Shown(template.Seating);
@@ -215,7 +215,7 @@ internal sealed class OfficeFurnitureStudio : Grid
                 Template = template,
                 Style = index,
                 Length = shapeLength,
-                Width = square ? shapeLength : pool ? .67 : Number(width),
+                Width = square ? shapeLength : linearKitchen ? .67 : Number(width),
                 Count = template.Chairs ? Whole(count) : 0,
                 Center = middle.SelectedIndex,
                 Steps = template.Key == "sunken" ? Whole(steps) : 0,

@@ -210,11 +210,11 @@ internal sealed class OfficeFurniturePlan {
         // b=3.45 and s=0.6 the landing must be below 1.25.
         if(landing>=b-2*s-1) throw new ArgumentException("قلّل عدد الدرجات أو عمقها لتوفير مساحة للجلسة.");
         if(entry<.60 || (o.EntryPlanters && (w-entry)/2<.40)) throw new ArgumentException("اضبط عرض السلم واترك 40 سم على الأقل لكل حوض عند تفعيل الأحواض.");
-        bool left=o.Sides[0],right=o.Sides[1],sides=o.Sides[3];
+        bool top=o.Sides[0],right=o.Sides[1],left=o.Sides[3];
         // x1..x2 and landing..y1 bound the open floor left inside the seats. cy is that floor's
         // vertical centre, where the fire or table goes. fire is the fire radius, or 0 when there
         // is none.
-        double x1=-a+(sides?s:0),x2=a-(right?s:0),y1=b-(left?s:0),fire=o.Center==1?o.FireDiameter/2:0,cy=(landing+y1)/2;
+        double x1=-a+(left?s:0),x2=a-(right?s:0),y1=b-(top?s:0),fire=o.Center==1?o.FireDiameter/2:0,cy=(landing+y1)/2;
         if(fire>0 && (fire+.15 > Math.Min(-x1,x2) || fire+.15>(y1-landing)/2)) throw new ArgumentException("قطر موقد النار أكبر من المساحة المتاحة بين المقعد والسلم.");
         // Paving is drawn before the outlines. It is coloured by index range, so only the joint
         // strokes it added take colour 8.
@@ -232,7 +232,7 @@ internal sealed class OfficeFurniturePlan {
         }
         // With Sides[0] set, the seating is one joined outline. Without it, the Sides[3] and
         // Sides[1] seats are drawn as separate strips from the landing to the top edge.
-        if(left)BuiltInSeat(a,b,s,landing,sides,right);else{if(sides)SeatArm(-a+s/2,landing,b,s);if(right)SeatArm(a-s/2,landing,b,s);}
+        if(top)BuiltInSeat(a,b,s,landing,left,right);else{if(left)SeatArm(-a+s/2,landing,b,s);if(right)SeatArm(a-s/2,landing,b,s);}
         if(o.Gravel){int gravel=Strokes.Count;double g=o.GravelWidth;
             // Places ceil(span/0.17) dot pairs evenly along one gravel band. It reads g from the
             // enclosing scope to offset the second dot across the band.
@@ -348,8 +348,8 @@ internal sealed class OfficeFurniturePlan {
         // The seat run stops at a return, or 0.10 m from a plain end. If the two returns overlap,
         // no seat cushions are drawn.
         double x1=-a+(left?depth:.1),x2=a-(right?depth:.1);
-        if(x2>x1) { int cushions=Math.Max(1,(int)Math.Ceiling((x2-x1)/.84)),i2;double c=(x2-x1)/cushions;Segment(x1,o-.14,x2,o-.14,true);
-            for(i2=0;i2<cushions;i2++){Rounded(x1+(i2+.5)*c,y-.07,c*.9,depth*.65,.055,true);}
+        if(x2>x1) { int cushions=Math.Max(1,(int)Math.Ceiling((x2-x1)/.84));double c=(x2-x1)/cushions;Segment(x1,o-.14,x2,o-.14,true);
+            for(int cushion=0;cushion<cushions;cushion++){Rounded(x1+(cushion+.5)*c,y-.07,c*.9,depth*.65,.055,true);}
         }
         // Each present return gets a square corner cushion. It gets a long cushion only when the
         // return is longer than depth plus 0.16 m.
